@@ -1,0 +1,43 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.Xml.Serialization;
+using System.Xml.Schema;
+
+namespace Belvador.Framework.Common_Statistics
+{
+    [GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [DebuggerStepThroughAttribute()]
+    [XmlTypeAttribute(AnonymousType = true)]
+    [System.Obsolete]
+    public class Read2SingleAlignmentFoundSingletonRead2
+    {
+
+        private string _alignmentOKField;
+        private string _alignmentPoorField;
+        [XmlElementAttribute(Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string AlignmentOK
+        {
+            get
+            {
+                return this._alignmentOKField;
+            }
+            set
+            {
+                this._alignmentOKField = value;
+            }
+        }
+
+        [XmlElementAttribute(Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string AlignmentPoor
+        {
+            get
+            {
+                return this._alignmentPoorField;
+            }
+            set
+            {
+                this._alignmentPoorField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+
+namespace Belvador.Framework.Settings
+{
+    /// <summary>
+    /// A wrapper of settings classes which excludes certain sections by throwing
+    /// an exception if settings of the corresponding sections are requested.
+    /// </summary>
+    internal class SettingsExcluder : ISettings
+    {
+        private readonly ISettings _settings;
+        private readonly HashSet<string> _excludedNamespaces;
+
+        public SettingsExcluder(ISettings settings, params string[] excludedNamespaces)
+        {
+            _settings = settings;
+            // Section names are matched ignoring case.
+            _excludedNamespaces = new HashSet<string>(excludedNamespaces, StringComparer.OrdinalIgnoreCase);
+        }
+
+        public T GetSetting<T>(Setting<T> setting)
+        {
+            // Excluded sections never reach the inner settings: the setting's declared default is
+            // returned, otherwise SettingNotFoundException is thrown.
+            if (_excludedNamespaces.Contains(setting.SectionName))
+            {
+                if (setting.HasDefaultValue)
+                    return setting.DefaultValue;
+                throw new SettingNotFoundException<T>(setting, "Setting not found");
+            }
+            return _settings.GetSetting(setting);
+        }
+
+        public bool HasSetting<T>(Setting<T> setting)
+        {
+            // Returns false for excluded sections even when a default exists, although GetSetting
+            // would return that default.
+            return !_excludedNamespaces.Contains(setting.SectionName) && _settings.HasSetting(setting);
+        }
+    }
+}
