@@ -23,22 +23,22 @@ namespace Belvador.ClassicBioinfoTools.Alignment
         {
             public static Setting<Aligners> BwaAligner => SampleSettings.CreateSetting(name: nameof(BwaAligner),
                     description: "Which BWA aligner to use in the BWA alignment pipeline",
-                    defaultValue: Aligners.Mem, validate: null,
-                    parse: null);
+                    defaultValue: Aligners.Mem, constraints: null,
+                    converter: null);
 
 
             public static Setting<int> ClippingPenalty => SampleSettings.CreateSetting(nameof(ClippingPenalty),
                 "BWA MEM clipping penalty - passed to -L argument",
-                defaultValue: 5, validate: null, parse: null);
+                defaultValue: 5, constraints: null, converter: null);
 
             public static Setting<bool> UseSoftClippingForSupplementaryAlignments =>
                 SampleSettings.CreateSetting(nameof(UseSoftClippingForSupplementaryAlignments),
                     "Use soft clipping CIGAR operation for supplementary alignments. By default, BWA-MEM uses soft clipping for the primary alignment and hard clipping for supplementary alignments.",
-                    defaultValue: false, validate: null, parse: null);
+                    defaultValue: false, constraints: null, converter: null);
 
             public static Setting<int> QualityTrimming => SampleSettings.CreateSetting(nameof(QualityTrimming),
                 "For bwa aln -q",
-                defaultValue: 15, validate: null, parse: null);
+                defaultValue: 15, constraints: null, converter: null);
 
             public static Setting<bool> UseFastAlignment => SampleSettings.CreateSetting("UseFastAlignment",
                 "Add -k 1 to bwa aln and -s to bwa sampe", false, null, null);
@@ -71,8 +71,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
         {
             var bwaVersionGetter = GetBwaVersionGetter(settings, workDoer, commands);
             // because bwa mem does not output BAM, we need to run samtools view to convert it (bwa aln does that)
-            // SAM to BAM conversion is not needed when running on Linux with sorting enabled
-            ICommandFactory samtoolsView = CrossPlatform.IsThisLinux() && sortBams ? null : commands.GetCommandFactory("samtools view");
+            ICommandFactory samtoolsView = commands.GetCommandFactory("samtools view");
             var bwaMem = commands.GetCommandFactory($"{GetBwaExecutableName(settings)} mem");
             var clippingPenalty = settings.GetSetting(Settings.ClippingPenalty);
             var useSoftClippingForSupplementaryAlignments = settings.GetSetting(Settings.UseSoftClippingForSupplementaryAlignments);

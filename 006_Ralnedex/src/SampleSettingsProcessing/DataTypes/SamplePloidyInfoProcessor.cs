@@ -52,7 +52,7 @@ namespace SampleSettingsProcessing.DataTypes
 
         private SampleSet<int?> GetPloidyColumn(string ploidyColumn)
         {
-            var column = SampleSettings.CreateColumn<string>(ploidyColumn);
+            var column = SampleSettings.CreateColumn<string>(ploidyColumn, $"The sample's {ploidyColumn} (blank or -1: unknown)");
             return _data.GetData(column).SelectData((info, ploidy) => ParsePloidy(ploidy, info.Id));
         }
 

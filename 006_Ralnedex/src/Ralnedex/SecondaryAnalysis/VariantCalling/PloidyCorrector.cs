@@ -417,14 +417,6 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 				}
 				writeline(headerLine);
 			}
-
-			// Copy the variant lines through unchanged
-			string line = null;
-			VcfVariant variant = null;
-			while (reader.GetNextVariant(ref variant, ref line))
-			{
-				writeline(line);
-			}
 		}
 		public Dictionary<string, List<Interval>> GetParRegions(GenomeMetadata genome)
 		{
@@ -606,6 +598,8 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 				// lines as read.
 				if (isVcf)
 					WriteUpdatedHeader(reader, writer.WriteLine);
+				else
+					foreach (var headerLine in reader.HeaderLines) writer.WriteLine(headerLine);
 				ProcessVcfFile(reader, info, parRegions, writer.WriteLine, genome);
 			}
 

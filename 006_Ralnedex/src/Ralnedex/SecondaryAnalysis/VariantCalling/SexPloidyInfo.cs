@@ -23,7 +23,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 
         public SexPloidyInfo(int ploidyX, int ploidyY)
         {
-            if (ploidyX < 0 || PloidyY < 0)
+            if (ploidyX < 0 || ploidyY < 0)
             {
                 String message = "Ploidy number cannot be negative.";
                 throw new ArgumentOutOfRangeException(message);
