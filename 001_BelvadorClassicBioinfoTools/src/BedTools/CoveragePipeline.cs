@@ -1,13 +1,11 @@
 using System;
 using Ralnedex.Common;
 using Ralnedex.Common.FileSystem;
-using Ralnedex.Common.IO;
 using Belvador.Framework.Checkpointing;
 using Belvador.Framework.DataTypes;
 using Belvador.Framework.Logging;
 using Belvador.Framework.Settings;
 using Belvador.Framework.Utilities;
-using Belvador.Framework.WaitHandles;
 using Belvador.Framework.WorkManagement;
 using Belvador.Framework.WorkManagement.CommandBuilding;
 using Belvador.ClassicBioinfoTools.Tabix;

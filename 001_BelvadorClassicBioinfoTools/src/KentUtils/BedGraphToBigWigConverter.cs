@@ -6,7 +6,6 @@ using Ralnedex.Common.FileSystem;
 using Belvador.Framework.DataTypes;
 using Belvador.Framework.Logging;
 using Belvador.Framework.Utilities;
-using Belvador.Framework.WaitHandles;
 using Belvador.Framework.WorkManagement;
 using Belvador.Framework.WorkManagement.CommandBuilding;
 using Belvador.SequencingFiles;

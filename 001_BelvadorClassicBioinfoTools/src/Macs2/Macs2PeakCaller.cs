@@ -1,5 +1,5 @@
 using Ralnedex.Common.FileSystem;
-using Belvador.Framework.Checkpoints;
+using Belvador.Framework.Checkpointing;
 using Belvador.Framework.DataTypes;
 using Belvador.Framework.Logging;
 using Belvador.Framework.WorkManagement;
