@@ -16,11 +16,6 @@ namespace Belvador.SequencingFiles
             OneBasedStart = oneBasedStart;
             OneBasedEnd = oneBasedEnd;
         }
-
-        public override string ToString()
-        {
-            return $"{OneBasedStart}-{OneBasedEnd}";
-        }
     }
 
     public static class IntervalExtensions
