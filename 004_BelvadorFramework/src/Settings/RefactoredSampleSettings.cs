@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Belvador.Framework.DataTypes;
-using Belvador.Framework.DataTypes.Maps;
 
 namespace Belvador.Framework.Settings
 {

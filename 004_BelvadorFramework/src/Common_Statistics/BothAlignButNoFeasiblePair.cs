@@ -1,0 +1,15 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.Xml.Serialization;
+
+namespace Belvador.Framework.Common_Statistics
+{
+    [GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [DebuggerStepThroughAttribute()]
+    [XmlTypeAttribute(AnonymousType = true)]
+    [XmlRootAttribute(Namespace = "", IsNullable = false)]
+    [System.Obsolete]
+    public class BothAlignButNoFeasiblePair
+    {
+    }
+}
