@@ -38,7 +38,7 @@ namespace Belvador.Framework.Settings
             var (colNames, rows) = ReadTable(dataColumn.SectionName);
             int index = IndexOf(colNames, dataColumn.Name);
             int idIndex = IndexOf(colNames, _sampleIdHeader);
-            return samples.SelectData((sample, row) =>
+            return samples.SelectData((sample, _) =>
             {
                 var cells = index < 0 || idIndex < 0 ? new List<string>() : rows
                     .Where(line => Cell(line, idIndex) == sample.Id)
