@@ -108,6 +108,23 @@ namespace Belvador.Tests
         }
 
         [Fact]
+        public void ExecutablesComeFromFoldersFirstThenPath()
+        {
+            foreach (var (folder, name) in new[] { ("Manta/libexec", "GetChromDepth"), ("", "ls") })
+            {
+                var script = Path.Combine(_dir, "tools", folder, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(script));
+                System.IO.File.WriteAllText(script, "#!/bin/bash\necho " + name + "-stub \"$@\"\n");
+                System.IO.File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            }
+            var commands = new CommandManager(new ExecutableProcessor(Path.Combine(_dir, "tools")));
+            var lines = new List<string>();
+            foreach (var factory in new[] { commands.GetCommandFactory("GetChromDepth", "Manta", "libexec"), commands.GetCommandFactory("ls -l"), commands.GetCommandFactory("echo") })
+                _launcher.LaunchJob(factory.GetNewCommandBuilder().AddArgument("x").ToJobInfo("tool"), lines.Add, line => { });
+            Assert.Equal(new[] { "GetChromDepth-stub x", "ls-stub -l x", "x" }, lines);
+        }
+
+        [Fact]
         public void GrantsFollowTheRequestShape()
         {
             var doer = new WorkDoer(3, 100);
