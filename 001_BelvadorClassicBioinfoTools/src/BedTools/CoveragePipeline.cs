@@ -56,7 +56,7 @@ namespace Belvador.ClassicBioinfoTools.BedTools
         }
     }
 
-    public class CoverageOutput
+    public class CoverageOutput : IMoveableResult<CoverageOutput>
     {
         public readonly IFileLocation BedGraphFile;
         public readonly IFileLocation TabixFile;

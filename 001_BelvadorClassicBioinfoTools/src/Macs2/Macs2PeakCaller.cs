@@ -65,7 +65,7 @@ namespace Belvador.ClassicBioinfoTools.Macs2
 			return _versionGetter.GetVersions();
 		}
 
-		public class Macs2PeakCallerOutput
+		public class Macs2PeakCallerOutput : IMoveableResult<Macs2PeakCallerOutput>
 		{
 			public readonly IFileLocation PeaksXls;
 			public readonly IFileLocation PeaksNarrowPeak;
