@@ -127,7 +127,9 @@ namespace Belvador.ClassicBioinfoTools
                         writer.AddHeaderLine(item, AddHeader.Yes);
                     }
                     // The reheadered copy is written into the temp folder and then moved over the
-                    // original file.
+                    // original file. It has no index, and the original's index no longer fits it,
+                    // so that index is deleted.
+                    new Vcf(vcfFile).TabixIndex.Delete();
                     _tabixWrapper.ReheaderVcf(new Vcf(vcfFile), writer.ReadOnlyHeaderLines, tempFolder)
                         .Move(vcfFile, (inFile, outFile) => inFile.MoveTo(outFile));
                 }
