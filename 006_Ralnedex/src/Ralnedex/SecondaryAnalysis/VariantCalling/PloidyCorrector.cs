@@ -111,7 +111,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 						// PAR starts are 1-based inclusive; OneBasedStart - 1 is the 0-based
 						// start, so a PAR starting at 1 gives an empty leading interval, which is
 						// skipped.
-						if (parRegion.OneBasedStart >= currentIntervalStart)
+						if (parRegion.OneBasedStart - 1 > currentIntervalStart)
 							writePloidyLine(chromosome, currentIntervalStart, parRegion.OneBasedStart - 1, currentIntervalPloidies);
 						// The PAR interval opens at the 0-based start, e.g. OneBasedStart 10001
 						// opens at 10000.
