@@ -57,6 +57,8 @@ namespace Belvador.Tests
             if (!name.EndsWith(".gz")) expectedHeader.Insert(2, "##FILTER=<ID=PLOIDY_CONFLICT,Description=\"Genotype call from variant caller not consistent with chromosome ploidy\">");
             Assert.Equal(expectedHeader.Concat(new[] { records[0], records[1], Record("chrX", 1000, "PASS", "1"), Record("chrX", 2000, "LowQ;PLOIDY_CONFLICT", "0/1") }), lines);
             Assert.False(System.IO.File.Exists(Path.Combine(Dir, name + ".old")));
+            // A .vcf.gz comes out as BGZF, which tabix indexes.
+            if (name.EndsWith(".gz")) Sh($"tabix -p vcf {name}");
         }
 
         [Fact]
