@@ -1,32 +1,25 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Ralnedex.Common.Parsing
 {
     /// <summary>
-    /// Compares strings after dropping the characters it ignores, optionally ignoring case too.
+    /// Compares strings ignoring case and every character that is not a letter or digit.
     /// </summary>
     public class IgnoreCharactersComparer : IEqualityComparer<string>
     {
         /// <summary>
         /// Word and case insensitive: "Build ID", "buildid" and "Build_Id" are equal.
         /// </summary>
-        public static readonly IgnoreCharactersComparer WordCaseComparer = new IgnoreCharactersComparer(c => !char.IsLetterOrDigit(c), true);
+        public static readonly IgnoreCharactersComparer WordCaseComparer = new IgnoreCharactersComparer();
 
-        private readonly Func<char, bool> _ignore;
-        private readonly bool _ignoreCase;
-
-        public IgnoreCharactersComparer(Func<char, bool> ignore, bool ignoreCase)
+        private IgnoreCharactersComparer()
         {
-            _ignore = ignore;
-            _ignoreCase = ignoreCase;
         }
 
-        private string Normalize(string value)
+        private static string Normalize(string value)
         {
-            var kept = new string(value.Where(c => !_ignore(c)).ToArray());
-            return _ignoreCase ? kept.ToUpperInvariant() : kept;
+            return new string(value.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
         }
 
         public bool Equals(string x, string y)
