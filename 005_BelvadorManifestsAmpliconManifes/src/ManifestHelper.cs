@@ -233,9 +233,9 @@ namespace Belvador.Manifests.AmpliconManifest
                                         }
                                     }
                                 }
-                                else if (currSection != targetSection && currSection != probeSection)
+                                else if ((currSection != targetSection && currSection != probeSection) || currString == string.Empty)
                                 {
-                                    fileWriter.WriteLine(currString); // line can be copied over without rc'ing if onlyone of the two sections containing special entries.
+                                    fileWriter.WriteLine(currString); // line can be copied over without rc'ing if blank or not in one of the two sections containing special entries.
                                 }
                                 else
                                 {

@@ -605,9 +605,8 @@ namespace Belvador.Manifests.AmpliconManifest
             manifest.PositionMapping = new Dictionary<string, int>();
             foreach (var target in manifest.Targets)
             {
-                // End minus start without +1, so the inclusive EndPosition base is never mapped.
-                // For example, 100..104 maps 100..103 only.
-                int targetLength = target.EndPosition - target.StartPosition;
+                // EndPosition is inclusive, so 100..104 maps 100..104.
+                int targetLength = target.EndPosition - target.StartPosition + 1;
                 for (int i = 0; i < targetLength; i++)
                 {
                     string posKey = string.Format("{0}:{1}", target.Chromosome, target.StartPosition + i);

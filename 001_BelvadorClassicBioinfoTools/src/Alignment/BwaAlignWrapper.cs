@@ -144,7 +144,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
                         .AddArgument("-@", resources.NumProcessors)
                         .AddArgument("-");
                     assembleSamCommand.PipeToCommand(toBamCommand);
-                    var outputBam = outputFolder.GetFileLocation($"{sample.Id}.{fq.Read1.Name}.unsorted.bam");
+                    var outputBam = saiLocations[0].ReplaceEnd("_R1.sai", ".unsorted.bam");
                     assembleSamCommand.AddShellMetacharacters(">").AddArgument(outputBam);
                     var assembleSamJob = assembleSamCommand.ToJobInfo($"bwa-sam.{outputBam.Name}");
                     jobLauncher.LaunchJob(assembleSamJob);

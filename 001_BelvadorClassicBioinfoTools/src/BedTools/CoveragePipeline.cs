@@ -128,18 +128,19 @@ namespace Belvador.ClassicBioinfoTools.BedTools
             command.AddArgument("-bg"); // create a bedgraph file where the 4th column has the depth
             command.AddArgument("-trackline");
             command.AddArgument("-trackopts");
-            command.AddArgument("-name=", sample.Id);
+            command.AddArgument("name=", sample.Id);
             // With -split, spliced reads count only their aligned blocks, so intron gaps do not
             // add depth.
             command.AddArgument("-split"); // important for crossing intron/gap/N boundaries
             command.AddArgument("-ibam", input.Bam.BamFile);
             if (input.ChromList != null)
             {
-                // When a chromosome list is given, bedtools output is piped through grep -f. Only
-                // lines that contain one of the list's patterns are kept, and the trackline is
-                // dropped unless it matches.
+                // When a chromosome list is given, bedtools output is piped through grep -w -f. Only
+                // lines that contain one of the list's names as a whole word are kept, and the
+                // trackline is dropped unless it matches.
                 command.AddShellMetacharacters("|")
                     .AddArgument("grep")
+                    .AddArgument("-w")
                     .AddArgument("-f")
                     .AddArgument(input.ChromList);
                 _logger.Info("Only reporting coverage on chromosomes in: " + input.ChromList);

@@ -58,8 +58,8 @@ namespace Belvador.ClassicBioinfoTools.KentUtils
                 (workResources, jobLauncher) =>
                 {
                     // The output name comes from the input name with a trailing ".bedgraph"
-                    // removed, so "Coverage.bedgraph" gives "Coverage.bigwig". Any other name
-                    // keeps its full text, e.g. "x.bedGraph.bigwig" if ReplaceEnd matches case.
+                    // removed in any case, so "Coverage.bedGraph" gives "Coverage.bigwig". Any
+                    // other name keeps its full text.
                     var bigWigFileName = GetBaseFileName(sourceFile.Name) + ".bigwig";
                     var bigWigFile = outputDirectory.GetFileLocation(bigWigFileName);
                     var job =

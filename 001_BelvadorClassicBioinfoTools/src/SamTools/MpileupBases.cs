@@ -43,10 +43,12 @@ namespace Belvador.ClassicBioinfoTools.SamTools
                     case 'C':
                     case 'G':
                     case 'T':
+                    case 'N':
                     case 'a':
                     case 'c':
                     case 'g':
                     case 't':
+                    case 'n':
                         ProcessBase(alleles, ref beginningOfNextAllele, nextChar);
                         break;
                     default:

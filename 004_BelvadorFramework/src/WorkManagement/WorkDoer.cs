@@ -65,16 +65,32 @@ namespace Belvador.Framework.WorkManagement
             return DoWork(new WorkToDo<T>(resourceRequest, (resources, jobLauncher) => function(resources)));
         }
 
-        private static void Run<T>(WorkFunction<T> function, WorkResources resources, IJobLauncher jobLauncher, TaskCompletionSource<T> result)
+        /// <summary>
+        /// Gives the processors back, and starts waiting work, before the result or the exception is set, so work submitted
+        /// once this work is awaited finds them free.
+        /// </summary>
+        private void Run<T>(WorkFunction<T> function, WorkResources resources, IJobLauncher jobLauncher, TaskCompletionSource<T> result)
         {
+            T value;
             try
             {
-                result.SetResult(function(resources, jobLauncher));
+                value = function(resources, jobLauncher);
             }
             catch (Exception e)
             {
+                Release(resources);
                 result.SetException(e);
+                return;
             }
+            Release(resources);
+            result.SetResult(value);
+        }
+
+        private void Release(WorkResources resources)
+        {
+            lock (_lock)
+                _freeProcessors += resources.NumProcessors;
+            StartReadyWork();
         }
 
         private void Enqueue(ReadyWork work)
@@ -97,13 +113,7 @@ namespace Belvador.Framework.WorkManagement
                     var work = _ready.Dequeue();
                     var resources = work.Request.GetGrant(_freeProcessors, _numProcessors, _memoryGB);
                     _freeProcessors -= resources.NumProcessors;
-                    var thread = new Thread(() =>
-                    {
-                        work.Run(resources, _jobLauncher);
-                        lock (_lock)
-                            _freeProcessors += resources.NumProcessors;
-                        StartReadyWork();
-                    });
+                    var thread = new Thread(() => work.Run(resources, _jobLauncher));
                     thread.IsBackground = true;
                     thread.Start();
                 }

@@ -66,20 +66,21 @@ namespace Belvador.Tests
         {
             using (var temp = new TruSeqAmpliconManifestTests.TempFolder())
             {
-                // The full [Probes] header, in the order the column lookup needs, and no blank
-                // line inside [Probes].
+                // The full [Probes] header, in the order the column lookup needs, and a blank line
+                // after each section, as WriteAmpliconManifest writes.
                 var input = temp.Write("fwd.txt",
-                    "[Header]\nManifest\tRC\n[Probes]\n" +
+                    "[Header]\nManifest\tRC\n\n[Probes]\n" +
                     "Target ID\tSpecies\tBuild ID\tSubmitted Sequence\tChromosome\tStart Position\tEnd Position\tStrand\tULSO Sequence\tDLSO Sequence\tProbe Strand\tGene ID\n" +
-                    "P1\tHomo sapiens\thg19\tACGT\tchr1\t101\t120\t+\tAAAAC\tGGGTC\t+\tG1\n" +
+                    "P1\tHomo sapiens\thg19\tACGT\tchr1\t101\t120\t+\tAAAAC\tGGGTC\t+\tG1\n\n" +
                     "[Targets]\nTargetA\tTargetB\tTarget Number\tChromosome\tStart Position\tEnd Position\tProbe Strand\tSequence\n" +
-                    "P1\tP1\t1\tchr1\t101\t120\t+\tACGTACGTAC\n");
+                    "P1\tP1\t1\tchr1\t101\t120\t+\tACGTACGTAC\n\n");
                 var output = Path.Combine(temp.Path, "rev.txt");
                 ManifestHelper.WriteReverseComplement(input, output);
 
                 var lines = File.ReadAllLines(output);
-                Assert.Equal("P1\tHomo sapiens\thg19\tACGT\tchr1\t101\t120\t-\tGACCC\tGTTTT\t-\tG1", lines[4]);
-                Assert.Equal("P1\tP1\t1\tchr1\t101\t120\t-\tGTACGTACGT", lines[7]);
+                Assert.Equal("P1\tHomo sapiens\thg19\tACGT\tchr1\t101\t120\t-\tGACCC\tGTTTT\t-\tG1", lines[5]);
+                Assert.Equal("P1\tP1\t1\tchr1\t101\t120\t-\tGTACGTACGT", lines[9]);
+                Assert.Equal(new[] { "", "", "" }, new[] { lines[6], lines[10], lines[2] });
 
                 // The reversed manifest describes the reverse complement of the same amplicon.
                 var reversed = TruSeqAmpliconManifestHelper.LoadTruSeqAmpliconManifest(output);

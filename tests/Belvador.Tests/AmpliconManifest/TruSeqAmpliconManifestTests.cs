@@ -119,12 +119,13 @@ namespace Belvador.Tests
                 Assert.Equal(expected.Length, manifest.PseudogenomeLength);
                 Assert.Equal(new[] { 3, 13, 36 }, manifest.Targets.Select(t => t.ConcatenatedOffset));
 
-                // End - Start positions per target; a later target overwrites shared positions.
-                Assert.Equal(19 + 10 + 51, manifest.PositionMapping.Count);
+                // Start to End, both inclusive, per target; a later target overwrites shared positions.
+                Assert.Equal(20 + 10 + 52, manifest.PositionMapping.Count);
                 Assert.Equal(3, manifest.PositionMapping["chr1:101"]);
                 Assert.Equal(22, manifest.PositionMapping["chr1:120"]);
-                Assert.Equal(86, manifest.PositionMapping["chr2:1051"]);
-                Assert.False(manifest.PositionMapping.ContainsKey("chr1:130"));
+                Assert.Equal(32, manifest.PositionMapping["chr1:130"]);
+                Assert.Equal(87, manifest.PositionMapping["chr2:1052"]);
+                Assert.False(manifest.PositionMapping.ContainsKey("chr1:131"));
             }
         }
 

@@ -26,10 +26,12 @@ namespace Belvador.Tests
 
         /// <summary>
         /// Writes n read pairs of 50 bases drawn from the contigs (fragments of 200-300 bases,
-        /// read 2 on the reverse strand); single-end keeps only read 1.
+        /// read 2 on the reverse strand) to folder/r_1.fq and r_2.fq, with read names unique to
+        /// the read set; single-end keeps only read 1.
         /// </summary>
-        private Fastq WriteReads(string name, int n, bool pairedEnd = true)
+        private Fastq WriteReads(string folder, int n, bool pairedEnd = true)
         {
+            string name = Folder(folder).FullName + "/r";
             var random = new Random(++_seed);
             StringBuilder read1 = new StringBuilder(), read2 = new StringBuilder();
             string quality = new string('I', 50);
@@ -38,34 +40,36 @@ namespace Belvador.Tests
                 var contig = _contigs.Values.ElementAt(random.Next(_contigs.Count));
                 int size = random.Next(200, 301), start = random.Next(contig.Length - size);
                 string mate = new string(contig.Substring(start + size - 50, 50).Reverse().Select(b => "TGCA"["ACGT".IndexOf(b)]).ToArray());
-                read1.Append($"@{name}{i}/1\n{contig.Substring(start, 50)}\n+\n{quality}\n");
-                read2.Append($"@{name}{i}/2\n{mate}\n+\n{quality}\n");
+                read1.Append($"@set{_seed}.{i}/1\n{contig.Substring(start, 50)}\n+\n{quality}\n");
+                read2.Append($"@set{_seed}.{i}/2\n{mate}\n+\n{quality}\n");
             }
-            System.IO.File.WriteAllText(Path.Combine(Dir, name + "_1.fq"), read1.ToString());
+            System.IO.File.WriteAllText(name + "_1.fq", read1.ToString());
             if (!pairedEnd)
-                return new Fastq(File(name + "_1.fq"));
-            System.IO.File.WriteAllText(Path.Combine(Dir, name + "_2.fq"), read2.ToString());
-            return new Fastq(File(name + "_1.fq"), File(name + "_2.fq"));
+                return new Fastq(new FileLocation(name + "_1.fq"));
+            System.IO.File.WriteAllText(name + "_2.fq", read2.ToString());
+            return new Fastq(new FileLocation(name + "_1.fq"), new FileLocation(name + "_2.fq"));
         }
 
         /// <summary>
-        /// Runs the pipeline with the given settings on s1 (two paired read sets, 30 + 20 pairs)
-        /// and s2 (one single-end set of 25 reads), and checks each sorted BAM.
+        /// Runs the pipeline with the given settings on s1 (two paired read sets, 30 + 20 pairs, with
+        /// the same file names in two folders) and s2 (one single-end set of 25 reads), and checks
+        /// each sorted BAM.
         /// </summary>
         private BwaAlignmentPipeline AlignTwoSamples(ISettings settings)
         {
             var prefix = BwaFactory.GetBwaIndexWrapper(settings, WorkDoer, Commands).Run(_fasta, File("idx"));
             Assert.Equal(File("idx"), prefix);
-            var fastqs = Samples(new List<Fastq> { WriteReads("a", 30), WriteReads("b", 20) }, new List<Fastq> { WriteReads("c", 25, false) });
+            var fastqs = Samples(new List<Fastq> { WriteReads("lane1", 30), WriteReads("lane2", 20) }, new List<Fastq> { WriteReads("lane3", 25, false) });
             var pipeline = BwaFactory.GetBwaAlignmentPipeline(Logger, Checkpointer, WorkDoer, Commands, settings, true);
             var bams = pipeline.Run(fastqs, prefix, Folder("out")).Await();
 
             Assert.Equal(new[] { "s1", "s2" }, bams.Keys.Select(s => s.Id));
-            foreach (var (sample, count) in bams.Keys.Zip(new[] { 100, 25 }))
+            foreach (var (sample, count, names) in bams.Keys.Zip(new[] { 100, 25 }, new[] { 50, 25 }))
             {
                 var bam = bams[sample].BamFile;
                 Assert.Equal(Path.Combine(Dir, "out", sample.Id + ".sorted.bam"), bam.FullName);
                 Assert.Equal(count.ToString(), Sh($"samtools view -c -F 0x900 {bam.FullName}").Trim());
+                Assert.Equal(names.ToString(), Sh($"samtools view -F 0x900 {bam.FullName} | cut -f 1 | sort -u | wc -l").Trim());
                 var header = Sh($"samtools view -H {bam.FullName}");
                 Assert.Contains("SO:coordinate", header);
                 Assert.Contains($"@RG\tID:{sample.Id}\tPL:RALNEDEX\tSM:{sample.Id}", header);

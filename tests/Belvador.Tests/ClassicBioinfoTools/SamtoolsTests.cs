@@ -68,15 +68,18 @@ namespace Belvador.Tests
         [Fact]
         public void MpileupParsesEachPositionOfTheRegion()
         {
-            var bam = WriteBam("a", Contigs, Pairs());
+            var withN = _sequences["chr1"].Remove(140, 1).Insert(140, "N"); // read 1 of p5 has an N at 141
+            var bam = WriteBam("a", Contigs, Pairs().Concat(ReadPair("p5", "chr1", withN, 130, 500)));
             var pileups = _factory.GetSamtoolsMpileup().RunMpileup(Samples(bam), "chr1:140-142", File("ref.fa")).Values.Single();
             Assert.Equal(new[] { 140, 141, 142 }, pileups.Select(p => p.Position));
             foreach (var pileup in pileups)
             {
-                // read 1 of p1 and p3 (forward), read 2 of p2 (reverse)
+                // read 1 of p1, p3 and p5 (forward), read 2 of p2 (reverse)
                 char reference = _sequences["chr1"][pileup.Position - 1];
-                Assert.Equal(("chr1", reference, 3), (pileup.Chromosome, pileup.ReferenceBase, pileup.Depth));
-                Assert.Equal(3, pileup.countReadsSupporting(char.ToLower(reference).ToString()));
+                int n = pileup.Position == 141 ? 1 : 0;
+                Assert.Equal(("chr1", reference, 4), (pileup.Chromosome, pileup.ReferenceBase, pileup.Depth));
+                Assert.Equal(4 - n, pileup.countReadsSupporting(char.ToLower(reference).ToString()));
+                Assert.Equal(n, pileup.countReadsSupporting("N"));
                 Assert.Equal(0, pileup.countReadsSupporting(reference == 'A' ? "C" : "A"));
             }
         }
@@ -121,10 +124,10 @@ namespace Belvador.Tests
         [Fact]
         public void BasesAreSplitIntoAlleles()
         {
-            // . , +2cg T -1A ^G , $ *  ->  A, ACG, T, -, A, -
-            var pileup = Mpileup.CreateFromString("chr1\t5\tA\t6\t.,+2cgT-1A^G,$*\tIIIIII");
-            Assert.Equal(("chr1", 5, 'A', 6), (pileup.Chromosome, pileup.Position, pileup.ReferenceBase, pileup.Depth));
-            Assert.Equal(new[] { 2, 1, 1, 2, 0, 0 }, new[] { "a", "ACG", "T", "-", "G", "C" }.Select(pileup.countReadsSupporting));
+            // . , +2cg T -1A ^G , $ * n  ->  A, ACG, T, -, A, -, N
+            var pileup = Mpileup.CreateFromString("chr1\t5\tA\t7\t.,+2cgT-1A^G,$*n\tIIIIIII");
+            Assert.Equal(("chr1", 5, 'A', 7), (pileup.Chromosome, pileup.Position, pileup.ReferenceBase, pileup.Depth));
+            Assert.Equal(new[] { 2, 1, 1, 2, 1, 0, 0 }, new[] { "a", "ACG", "T", "-", "N", "G", "C" }.Select(pileup.countReadsSupporting));
         }
 
         [Fact]

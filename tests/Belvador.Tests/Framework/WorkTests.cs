@@ -132,6 +132,13 @@ namespace Belvador.Tests
             var linear = doer.DoWork(WorkResourceRequest.CreateLinear(1, 4.5, int.MaxValue, 4.5), r => r).Await();
             Assert.Equal((3, 13.5), (linear.NumProcessors, linear.MemoryGB));
             Assert.Equal(2, doer.DoWork(WorkResourceRequest.CreateExact(2, 1), r => r.NumProcessors).Await());
+            // Work asked for right after an awaited work finds that work's processors given back.
+            var four = new WorkDoer(4, 100);
+            for (int i = 0; i < 2000; i++)
+            {
+                four.DoWork(WorkResourceRequest.CreateExact(3, 1), r => r.NumProcessors).Await();
+                Assert.Equal(4, four.DoWork(WorkResourceRequest.CreateLinear(1, 1, 4, 1), r => r.NumProcessors).Await());
+            }
         }
 
         private Bam MakeBam(string name, string records)

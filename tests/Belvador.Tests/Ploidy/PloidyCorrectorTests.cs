@@ -45,7 +45,7 @@ namespace Belvador.Tests
         public void ProcessVcfFile_CorrectsHaploidCallsOutsideParsOfAMale(string name)
         {
             string[] header = { "##fileformat=VCFv4.1", "##FILTER=<ID=LowQ,Description=\"Low\">", "##FORMAT=<ID=GT,Number=1,Type=String,Description=\"Genotype\">", "#CHROM\tPOS\tID\tREF\tALT\tQUAL\tFILTER\tINFO\tFORMAT\ts1" };
-            string[] records = { Record("chr1", 100, "PASS", "1/1"), Record("chrX", 100, "PASS", "0/1"), Record("chrX", 1000, "PASS", "1/1"), Record("chrX", 2000, "LowQ", "0/1") };
+            string[] records = { Record("chr1", 100, "PASS", "1/1"), Record("chrX", 100, "PASS", "0/1"), Record("chrX", 500, "PASS", "1/1"), Record("chrX", 1000, "PASS", "1/1"), Record("chrX", 2000, "LowQ", "0/1") };
             System.IO.File.WriteAllLines(Path.Combine(Dir, "calls.vcf"), header.Concat(records));
             if (name.EndsWith(".gz")) Sh("bgzip calls.vcf");
             var info = new SamplePloidyInfo { PredictedPloidy = SexPloidyInfo.NormalMale };
@@ -55,7 +55,8 @@ namespace Belvador.Tests
             var lines = Sh(name.EndsWith(".gz") ? $"bgzip -dc {name}" : $"cat {name}").TrimEnd('\n').Split('\n');
             var expectedHeader = header.ToList();
             if (!name.EndsWith(".gz")) expectedHeader.Insert(2, "##FILTER=<ID=PLOIDY_CONFLICT,Description=\"Genotype call from variant caller not consistent with chromosome ploidy\">");
-            Assert.Equal(expectedHeader.Concat(new[] { records[0], records[1], Record("chrX", 1000, "PASS", "1"), Record("chrX", 2000, "LowQ;PLOIDY_CONFLICT", "0/1") }), lines);
+            // chrX:500 is the PAR's last base (BED 0-500).
+            Assert.Equal(expectedHeader.Concat(new[] { records[0], records[1], records[2], Record("chrX", 1000, "PASS", "1"), Record("chrX", 2000, "LowQ;PLOIDY_CONFLICT", "0/1") }), lines);
             Assert.False(System.IO.File.Exists(Path.Combine(Dir, name + ".old")));
             // A .vcf.gz comes out as BGZF, which tabix indexes.
             if (name.EndsWith(".gz")) Sh($"tabix -p vcf {name}");

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Ralnedex.Common
@@ -13,11 +14,11 @@ namespace Ralnedex.Common
         }
 
         /// <summary>
-        /// Replaces oldEnd with newEnd when the string ends with oldEnd (case-sensitive); otherwise the string is returned unchanged.
+        /// Replaces oldEnd with newEnd when the string ends with oldEnd (ignoring case); otherwise the string is returned unchanged.
         /// </summary>
         public static string ReplaceEnd(this string value, string oldEnd, string newEnd)
         {
-            if (!value.EndsWith(oldEnd)) return value;
+            if (!value.EndsWith(oldEnd, StringComparison.OrdinalIgnoreCase)) return value;
             return value.Substring(0, value.Length - oldEnd.Length) + newEnd;
         }
 

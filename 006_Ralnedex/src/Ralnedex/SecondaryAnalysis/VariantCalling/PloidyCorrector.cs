@@ -523,10 +523,9 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 					var inPar = false;
 					foreach (var parRegion in parIntervals[variant.ReferenceName])
 					{
-						// ReferencePosition is compared against the 1-based PAR start inclusive
-						// and end exclusive, so a variant exactly at OneBasedEnd is not treated as
-						// in the PAR.
-						if (variant.ReferencePosition >= parRegion.OneBasedStart && variant.ReferencePosition < parRegion.OneBasedEnd)
+						// ReferencePosition is compared against the 1-based PAR start and end,
+						// both inclusive.
+						if (variant.ReferencePosition >= parRegion.OneBasedStart && variant.ReferencePosition <= parRegion.OneBasedEnd)
 						{
 							inPar = true;
 							break;
