@@ -31,7 +31,8 @@ namespace Belvador.Tests
         /// </summary>
         private Fastq WriteReads(string folder, int n, bool pairedEnd = true)
         {
-            string name = Folder(folder).FullName + "/r";
+            var dir = Folder(folder);
+            IFileLocation r1 = dir.GetFileLocation("r_1.fq"), r2 = dir.GetFileLocation("r_2.fq");
             var random = new Random(++_seed);
             StringBuilder read1 = new StringBuilder(), read2 = new StringBuilder();
             string quality = new string('I', 50);
@@ -43,11 +44,11 @@ namespace Belvador.Tests
                 read1.Append($"@set{_seed}.{i}/1\n{contig.Substring(start, 50)}\n+\n{quality}\n");
                 read2.Append($"@set{_seed}.{i}/2\n{mate}\n+\n{quality}\n");
             }
-            System.IO.File.WriteAllText(name + "_1.fq", read1.ToString());
+            System.IO.File.WriteAllText(r1.FullName, read1.ToString());
             if (!pairedEnd)
-                return new Fastq(new FileLocation(name + "_1.fq"));
-            System.IO.File.WriteAllText(name + "_2.fq", read2.ToString());
-            return new Fastq(new FileLocation(name + "_1.fq"), new FileLocation(name + "_2.fq"));
+                return new Fastq(r1);
+            System.IO.File.WriteAllText(r2.FullName, read2.ToString());
+            return new Fastq(r1, r2);
         }
 
         /// <summary>
