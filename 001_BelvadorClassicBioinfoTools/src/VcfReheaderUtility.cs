@@ -101,9 +101,16 @@ namespace Belvador.ClassicBioinfoTools
         {
             var tempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(tempDir);
-            // Each call uses a fresh random folder, which is deleted with its contents afterwards.
-            ReheaderFiles(new DirectoryLocation(tempDir));
-            Directory.Delete(tempDir, true);
+            // Each call uses a fresh random folder, which is deleted with its contents afterwards,
+            // also when reheadering throws.
+            try
+            {
+                ReheaderFiles(new DirectoryLocation(tempDir));
+            }
+            finally
+            {
+                Directory.Delete(tempDir, true);
+            }
         }
 
         public void ReheaderFiles(IDirectoryLocation tempFolder)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Collections.Generic;
 using Ralnedex.Common;
@@ -730,13 +731,13 @@ namespace Belvador.Manifests.ForenSeqManifest
                 var reverseStrand = strandString == "-";
 
                 var referenceAllele = splitLine[SNPColumnIndices[7]].Trim();
-                // Alleles are stored as single characters, so anything longer than one character
-                // is rejected.
-                if (referenceAllele.Length > 1)
+                // Alleles are stored as single characters, so anything but one character is
+                // rejected.
+                if (referenceAllele.Length != 1)
                     throw new Exception($"ERROR: Manifest file {FilePath} has SNP '{snpID}' with invalid reference allele '{referenceAllele}'. Please correct the manifest file syntax.");
 
                 var alternateAllele = splitLine[SNPColumnIndices[8]].Trim();
-                if (alternateAllele.Length > 1)
+                if (alternateAllele.Length != 1)
                     throw new Exception($"ERROR: Manifest file {FilePath} has SNP '{snpID}' with invalid alternate allele '{alternateAllele}'. Please correct the manifest file syntax.");
 
                 var referenceAlleleChar = referenceAllele[0];
@@ -816,7 +817,7 @@ namespace Belvador.Manifests.ForenSeqManifest
         {
             try
             {
-                return Convert.ToDouble(toParse);
+                return Convert.ToDouble(toParse, CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

@@ -179,6 +179,7 @@ namespace Belvador.Manifests.AmpliconManifest
             // keyword order.
             var probeSectionIndicesList = new List<int>(); // a list of indices of all tsv columns that are necessary for reverse complementing
             var targetSectionIndicesList = new List<int>(); // a list of indices of all tsv columns that are necessary for reverse complementing
+            var probeSectionColumns = new Dictionary<string, int>(); // the index of each [Probes] keyword column, by its header
 
             // the following lists define the keywords in the section where specific entries must be rc'd.
             
@@ -223,7 +224,7 @@ namespace Belvador.Manifests.AmpliconManifest
                                             {
                                                 // Header names must match the keywords exactly,
                                                 // including case.
-                                                if (probeSectionKeywords.Contains(currheader)) probeSectionIndicesList.Add(i); // see if keyword of interest, i.e. "Strand", and its index
+                                                if (probeSectionKeywords.Contains(currheader)) { probeSectionIndicesList.Add(i); probeSectionColumns[currheader] = i; } // see if keyword of interest, i.e. "Strand", and its index
                                             }
                                             if (currSection == targetSection)
                                             {
@@ -248,13 +249,13 @@ namespace Belvador.Manifests.AmpliconManifest
                                     {
                                         // Both sequences are read before either column is written,
                                         // so the swap does not lose a value. This lookup throws if
-                                        // the [Probes] header matched too few keyword columns.
-                                        var dlsoSeq = linearray[probeSectionIndicesList[probeSectionKeywords.IndexOf("DLSO Sequence")]]; // this is the DLSO sequence we will in all cases scalp two values we want to swap, for ease. Used to interchange DLSO/ULSO based on value in "Strand"/"Probe Strand"
-                                        var ulsoSeq = linearray[probeSectionIndicesList[probeSectionKeywords.IndexOf("ULSO Sequence")]]; // this is the ULSO sequence we will in all cases scalp two values we want to swap, for ease
+                                        // the [Probes] header lacks either sequence column.
+                                        var dlsoSeq = linearray[probeSectionColumns["DLSO Sequence"]]; // this is the DLSO sequence we will in all cases scalp two values we want to swap, for ease. Used to interchange DLSO/ULSO based on value in "Strand"/"Probe Strand"
+                                        var ulsoSeq = linearray[probeSectionColumns["ULSO Sequence"]]; // this is the ULSO sequence we will in all cases scalp two values we want to swap, for ease
 
                                         // now we swap these values.
-                                        linearray[probeSectionIndicesList[probeSectionKeywords.IndexOf("ULSO Sequence")]] = dlsoSeq;
-                                        linearray[probeSectionIndicesList[probeSectionKeywords.IndexOf("DLSO Sequence")]] = ulsoSeq;
+                                        linearray[probeSectionColumns["ULSO Sequence"]] = dlsoSeq;
+                                        linearray[probeSectionColumns["DLSO Sequence"]] = ulsoSeq;
                                     }
 
                                     // note, we do not need the hyphen variable, as we're just swapping the strands in the "strand" "Probe strand" entries, so no sequence needs to be rc'd there

@@ -266,7 +266,7 @@ namespace Belvador.Manifests.AmpliconManifest
                                         var clipColumnIndices = new ArraySegment<int>(targetColumnAssignment, 11, 3);
                                         // The clip columns are handled as a triple: any present
                                         // means all three must be present.
-                                        if (clipColumnIndices.Any(colNameIndex => colNameIndex >= 0) && clipColumnIndices.Any(colNameIndex => colNameIndex <= bits.Length))
+                                        if (clipColumnIndices.Any(colNameIndex => colNameIndex >= 0) && clipColumnIndices.Any(colNameIndex => colNameIndex < bits.Length))
                                         {
                                             // Precedence binds `!` to the first All only, so this
                                             // throws when some but not all of the three clip

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Belvador.Framework.DataTypes;
 using Belvador.Framework.WorkManagement;
@@ -69,7 +70,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
                         tuple =>
                         {
                             var (pairEnd, fqLocation, processes) = tuple;
-                            var outputSai = outputFolder.GetFileLocation($"{sample.Id}_{index++}_R{pairEnd}.sai");
+                            var outputSai = outputFolder.GetFileLocation($"{sample.Id}_{Interlocked.Increment(ref index) - 1}_R{pairEnd}.sai");
                             var alignBinaryCommand = _bwaAlign.GetNewCommandBuilder();
                             alignBinaryCommand.AddArgument("-t", processes);
                          

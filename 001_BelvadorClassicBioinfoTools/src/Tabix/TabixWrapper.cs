@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ralnedex.Common.FileSystem;
 using Belvador.Framework.DataTypes;
 using Belvador.Framework.Logging;
@@ -117,9 +118,11 @@ namespace Belvador.ClassicBioinfoTools.Tabix
             SampleSet<IEnumerable<string>> newHeaderLines, IDirectoryLocation outputFolder)
         {
             var reheaderToTempFile = new SampleSet<IFileLocation>();
-            // Output keeps the input file name inside outputFolder, so outputFolder must not be
-            // the input's own folder or the input would be deleted as an existing output.
-            var outputFilesByInputFile = filesNeedingReheader.SelectData(file => outputFolder.GetFileLocation(file.VcfFile.Name));
+            // Output keeps the input file name inside outputFolder, prefixed with the sample id when
+            // another input has the same name, so outputFolder must not be the input's own folder or
+            // the input would be deleted as an existing output.
+            var outputFilesByInputFile = filesNeedingReheader.SelectData((sample, file) => outputFolder.GetFileLocation(
+                filesNeedingReheader.Values.Count(other => other.VcfFile.Name == file.VcfFile.Name) > 1 ? $"{sample.Id}.{file.VcfFile.Name}" : file.VcfFile.Name));
             var workToDos = new SampleSet<WorkToDo<bool>>(); //tabix -r doesn't support multithreading
             foreach (var sampleAndFile in filesNeedingReheader.Keys)
             {

@@ -86,6 +86,10 @@ namespace Belvador.Tests
                 var reversed = TruSeqAmpliconManifestHelper.LoadTruSeqAmpliconManifest(output);
                 Assert.Equal(SequenceUtilities.GetReverseComplement(TruSeqAmpliconManifestTests.T1), reversed.Targets[0].FullAmpliconSequence);
                 Assert.True(reversed.Probes[0].SubmittedSequenceReverseStrand && reversed.Probes[0].ReverseStrand);
+
+                // A [Probes] header without a Strand column still swaps the two sequence columns.
+                ManifestHelper.WriteReverseComplement(temp.Write("nostrand.txt", "[Probes]\nTarget ID\tULSO Sequence\tDLSO Sequence\tProbe Strand\nP1\tAAAAC\tGGGTC\t+\n"), output);
+                Assert.Equal("P1\tGACCC\tGTTTT\t-", File.ReadAllLines(output)[2]);
             }
         }
 

@@ -129,6 +129,17 @@ namespace Belvador.Tests
             }
         }
 
+        [Fact]
+        public void LoadReadsClipColumnsThatARowMayLeaveEmpty()
+        {
+            var text = Header + Probes + TargetColumns.TrimEnd('\n') + "\tClip Read Direction\tClip Upstream\tClip Downstream\n" +
+                "P1\tP1\t1\tchr1\t101\t120\t+\tACGTACGTAC\t\tR1\t2\t3\n" +
+                "P2\tP2\t2\tchr2\t1001\t1052\t+\tACGTACGTACGTACGTACGTACGTACGTACGTACGTACGT\t30M2D20M\t\t\t\n";
+            var manifest = TruSeqAmpliconManifestHelper.LoadTruSeqAmpliconManifest("clip.txt", new MemoryStream(Encoding.UTF8.GetBytes(text)));
+            Assert.Equal(("R1", 2, 3), (manifest.Targets[0].SoftClipReadDirection, manifest.Targets[0].SoftClipUpstream, manifest.Targets[0].SoftClipDownstream));
+            Assert.Null(manifest.Targets[1].SoftClipReadDirection);
+        }
+
         [Theory]
         [InlineData(Header + Probes + Probes + Targets, "Duplicate section")]
         [InlineData(Header + Probes + TargetColumns + "P1\tP9\t1\tchr1\t101\t120\t+\tACGTACGTAC\n", "Probe ID P9 present in [Targets] block but not listed in [Probes]")]

@@ -65,6 +65,11 @@ namespace Belvador.Tests
             var single = Tabix.ReheaderVcf(first, newHeader, Folder("single"));
             Assert.Equal(File("single/a.vcf.gz").FullName, single.VcfFile.FullName);
             Assert.Equal(newHeader, Header(single.VcfFile));
+
+            // Inputs of one name from two folders get outputs of their own.
+            Sh("mkdir other && cp a.vcf.gz other/");
+            var sameName = Tabix.ReheaderVcfs(Samples(first, new Vcf(File("other/a.vcf.gz"))), Samples<IEnumerable<string>>(newHeader, newHeader.Skip(1)), Folder("same"));
+            Assert.Equal(new[] { newHeader, newHeader.Skip(1).ToArray() }, sameName.Values.Select(v => Header(v.VcfFile)));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Belvador.Manifests.ForenSeqManifest;
 using Xunit;
@@ -89,6 +90,21 @@ namespace Belvador.Tests
             var rs2Tertiary = info.SNPTertiaryInfo["rs2"];
             Assert.Equal((TertiarySNPInfo.SNPLocusType.Ancestry, 0.045, 0.015, 0.1),
                 (rs2Tertiary.LocusType, rs2Tertiary.InterpretationThreshold, rs2Tertiary.AnalyticalThreshold, rs2Tertiary.UnalignedThreshold));
+        }
+
+        [Fact]
+        public void Load_ReadsDecimalThresholdsWithADecimalCommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.05, Load(GoodManifest).SNPTertiaryInfo["rs1"].AnalyticalThreshold);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
