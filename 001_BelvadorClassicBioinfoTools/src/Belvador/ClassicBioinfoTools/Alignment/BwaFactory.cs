@@ -116,8 +116,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
         {
             var bwaExecutable = GetBwaExecutableName(settings);
             var bwaCommand = commands.GetCommandFactory(bwaExecutable);
-            var versionGetter = new BwaVersionGetter(workDoer, bwaCommand);
-            return versionGetter;
+            return new BwaVersionGetter(workDoer, bwaCommand);
         }
 
         internal static string GetBwaExecutableName(ISettings settings)

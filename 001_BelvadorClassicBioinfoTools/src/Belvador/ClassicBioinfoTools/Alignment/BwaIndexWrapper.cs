@@ -35,10 +35,9 @@ namespace Belvador.ClassicBioinfoTools.Alignment
 
             WorkFunction<IFileLocation> function = (resources, jobLauncher) =>
             {
-                var polishedPrefix = prefix;
                 var commandBuilder = _bwaIndex.GetNewCommandBuilder()
                     .AddArgument("-a",foundSmallReference ? "is" : "bwtsw")
-                    .AddArgument("-p", polishedPrefix)
+                    .AddArgument("-p", prefix)
                     .AddArgument(wholeGenomeFasta);
 
                 var commandJob = commandBuilder.ToJobInfo($"bwa-index-{wholeGenomeFasta.Name}");

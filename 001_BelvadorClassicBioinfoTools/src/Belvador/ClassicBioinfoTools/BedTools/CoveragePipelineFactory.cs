@@ -25,9 +25,8 @@ namespace Belvador.ClassicBioinfoTools.BedTools
       // command-manager overloads.
       ICommandManager commandManager =
         new CommandManager(executables);
-      ICoveragePipeline result = CreateCoveragePipeline(
+      return CreateCoveragePipeline(
         logger, workManager, checkpointer, commandManager);
-      return result;
     }
 
     [Obsolete("Pass in WorkDoer")]
@@ -55,11 +54,10 @@ namespace Belvador.ClassicBioinfoTools.BedTools
       // The tabix wrapper uses the same work doer and command manager as the other tools.
       TabixWrapper tabix =
         TabixWrapperFactory.GetTabixWrapper(logger, workDoer, commandManager);
-      ICoveragePipeline result = new CoveragePipeline(logger, workDoer,
+      return new CoveragePipeline(logger, workDoer,
         checkpointer, tabix,
         commandFactoryBedgZip, commandFactoryBedTools,
         commandFactoryBedGraphToBigWig);
-      return result;
     }
   }
 }

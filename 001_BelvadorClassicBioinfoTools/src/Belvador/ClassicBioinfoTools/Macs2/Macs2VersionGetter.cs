@@ -64,8 +64,7 @@ namespace Belvador.ClassicBioinfoTools.Macs2
                 // token is taken as the version, e.g. "macs2 2.1.0" gives "2.1.0".
                 if (line.StartsWith("macs2"))
                 {
-                  var lineParts = line.Split();
-                  return lineParts[1];
+                  return line.Split()[1];
                 }
               }
               // Reached when no captured line starts with "macs2", including when the launch threw

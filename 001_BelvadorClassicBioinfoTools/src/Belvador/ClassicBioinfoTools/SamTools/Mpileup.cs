@@ -56,14 +56,13 @@ namespace Belvador.ClassicBioinfoTools.SamTools
                 var referenceBaseUpperCase = splitLine[2].ToUpper()[0];
                 var readBases = splitLine[4].Replace(',', referenceBaseLowerCase).Replace('.', referenceBaseUpperCase);
 
-                var mpileup = new Mpileup(
+                return new Mpileup(
                     splitLine[0],
                     int.Parse(splitLine[1]),
                     splitLine[2][0],
                     int.Parse(splitLine[3]),
                     readBases,
                     splitLine[5]);
-                return mpileup;
             }
             catch (Exception e)
             {
