@@ -42,8 +42,8 @@ namespace Belvador.ClassicBioinfoTools.Macs2
           var job = _macs2CommandFactory.GetNewCommandBuilder().AddArgument("--version")
             .ToJobInfo($"macs2-get-version-{GetHashCode():X}");
 
-          var occurrences = new List<string>();
-          var errorOccurrences = new List<string>();
+          var stdoutLines = new List<string>();
+          var stderrLines = new List<string>();
           WorkToDo<string> task = new WorkToDo<string>(
             WorkResourceRequest.CreateExact(1, 1.0),
             (resources, jobLauncher) =>
@@ -52,13 +52,13 @@ namespace Belvador.ClassicBioinfoTools.Macs2
               // still be searched for the version.
               try
               {
-                jobLauncher.LaunchJob(job, occurrences.Add, errorOccurrences.Add);
+                jobLauncher.LaunchJob(job, stdoutLines.Add, stderrLines.Add);
               }
               catch
               {
               }
               // MACS2 writes the version and error logs to stderr
-              foreach (string line in errorOccurrences.Concat(occurrences))
+              foreach (string line in stderrLines.Concat(stdoutLines))
               {
                 // Only a line that begins with "macs2" counts. Its second whitespace-separated
                 // token is taken as the version, e.g. "macs2 2.1.0" gives "2.1.0".
