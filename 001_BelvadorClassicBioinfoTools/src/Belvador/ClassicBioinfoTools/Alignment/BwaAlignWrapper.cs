@@ -66,7 +66,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
                     if (fq.IsPairedEnd)
                         tuples.Add(new ValueTuple<int, IFileLocation, int>(2, fq.Read2, numProcessPerAlign));
 
-                    var assembledTuples = tuples.Select(
+                    var saiTasks = tuples.Select(
                         tuple =>
                         {
                             var (pairEnd, fqLocation, processes) = tuple;
@@ -92,7 +92,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
                             return jobLauncher.LaunchJobAsync(commandJob).ContinueWith(t => outputSai);
                         });
                 
-                    var saiLocations = assembledTuples.ToList().Await();
+                    var saiLocations = saiTasks.ToList().Await();
 
                     ICommand assembleSamCommand;
                     if (saiLocations.Count == 1)
