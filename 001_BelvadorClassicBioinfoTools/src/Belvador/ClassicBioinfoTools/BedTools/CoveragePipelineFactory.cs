@@ -45,7 +45,7 @@ namespace Belvador.ClassicBioinfoTools.BedTools
     {
       // Each key must name a command known to the command manager. These are the bgzip, bedtools
       // and bedGraphToBigWig tools the pipeline launches.
-      ICommandFactory commandFactoryBedgZip =
+      ICommandFactory commandFactoryBgZip =
         commandManager.GetCommandFactory("bgzip");
       ICommandFactory commandFactoryBedTools =
         commandManager.GetCommandFactory("bedtools");
@@ -56,7 +56,7 @@ namespace Belvador.ClassicBioinfoTools.BedTools
         TabixWrapperFactory.GetTabixWrapper(logger, workDoer, commandManager);
       return new CoveragePipeline(logger, workDoer,
         checkpointer, tabix,
-        commandFactoryBedgZip, commandFactoryBedTools,
+        commandFactoryBgZip, commandFactoryBedTools,
         commandFactoryBedGraphToBigWig);
     }
   }
