@@ -18,15 +18,15 @@ namespace Belvador.ClassicBioinfoTools
         public static VcfReheaderUtility GetVcfReheaderUtility(ISettings sampleSettings, TabixWrapper tabixWrapper)
         {
             string extraHeader = null;
-            var vcfreheaderutility = new VcfReheaderUtility(tabixWrapper);
+            var vcfReheaderUtility = new VcfReheaderUtility(tabixWrapper);
             if (sampleSettings.HasSetting(Settings.ExtraVcfHeader))
             {
                 extraHeader = sampleSettings.GetSetting(Settings.ExtraVcfHeader);
                 // An empty setting value adds nothing, since AddHeaderLineToAllFiles skips empty
                 // lines.
-                vcfreheaderutility.AddHeaderLineToAllFiles(extraHeader);
+                vcfReheaderUtility.AddHeaderLineToAllFiles(extraHeader);
             }
-            return vcfreheaderutility;
+            return vcfReheaderUtility;
         }
 
         [Obsolete("Pass in ISettings instead of ISampleSettings")]
