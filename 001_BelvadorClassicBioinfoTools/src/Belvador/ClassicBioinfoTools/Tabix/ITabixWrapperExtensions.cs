@@ -83,7 +83,7 @@ namespace Belvador.ClassicBioinfoTools.Tabix
         }
 
         [Obsolete("pass output folder")]
-        private static Vcf AddHeadersToVcf(this ITabixWrapper wrapper, Vcf vcf, IEnumerable<string> newHeaderLines, bool failIfExisitingIsDifferent)
+        private static Vcf AddHeadersToVcf(this ITabixWrapper wrapper, Vcf vcf, IEnumerable<string> newHeaderLines, bool failIfExistingIsDifferent)
         {
             IReadOnlyList<string> headerLinesOfVcf;
             // The writer output goes to an in-memory StringWriter and is discarded; only the
@@ -97,7 +97,7 @@ namespace Belvador.ClassicBioinfoTools.Tabix
                     // With the replace flag off, AddHeader.IfNotExisting is used; with it on,
                     // matching existing lines are overridden.
                     vcfWriter.AddHeaderLine(newHeaderLine,
-                        failIfExisitingIsDifferent ? AddHeader.IfNotExisting : AddHeader.OverrideIfExisting);
+                        failIfExistingIsDifferent ? AddHeader.IfNotExisting : AddHeader.OverrideIfExisting);
                 }
                 headerLinesOfVcf = vcfWriter.ReadOnlyHeaderLines;
             }
@@ -108,7 +108,7 @@ namespace Belvador.ClassicBioinfoTools.Tabix
             return reheader;
         }
 
-        private static Vcf AddHeadersToVcf(this ITabixWrapper wrapper, Vcf vcf, IEnumerable<string> newHeaderLines, IDirectoryLocation outputFolder, bool failIfExisitingIsDifferent)
+        private static Vcf AddHeadersToVcf(this ITabixWrapper wrapper, Vcf vcf, IEnumerable<string> newHeaderLines, IDirectoryLocation outputFolder, bool failIfExistingIsDifferent)
         {
             IReadOnlyList<string> headerLinesOfVcf;
             using (var memoryStream = new BgzipOrStreamWriter(new StringWriter()))
@@ -118,7 +118,7 @@ namespace Belvador.ClassicBioinfoTools.Tabix
                 foreach (var newHeaderLine in newHeaderLines)
                 {
                     vcfWriter.AddHeaderLine(newHeaderLine,
-                        failIfExisitingIsDifferent ? AddHeader.IfNotExisting : AddHeader.OverrideIfExisting);
+                        failIfExistingIsDifferent ? AddHeader.IfNotExisting : AddHeader.OverrideIfExisting);
                 }
                 headerLinesOfVcf = vcfWriter.ReadOnlyHeaderLines;
             }
