@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Ralnedex.Common.FileSystem;
-using Belvador.Framework.DataTypes;
 using Belvador.Framework.Logging;
-using Belvador.Framework.Utilities;
 using Belvador.Framework.WorkManagement;
 using Belvador.Framework.WorkManagement.CommandBuilding;
 
@@ -29,13 +27,11 @@ namespace Belvador.ClassicBioinfoTools.SamTools
         /// </summary>
         public IFileLocation Index(IFileLocation fastaFile)
         {
-            var samples = new SampleSet<UnitOfWork>();
             // The path is computed up front rather than read from samtools output, so it assumes
             // samtools writes the index beside the fasta.
             var indexFile = fastaFile.AppendName(".fai");
             var command = _samtoolsFastaIndexCommandFactory.GetNewCommandBuilder().AddArgument(fastaFile.FullName);
 
-            var benchmark = new Benchmark();
             var job = command.ToJobInfo("fasta-index");
             // Requests one core and 4 GB, matching the indexer below.
             var work = new WorkToDo<IFileLocation>(WorkResourceRequest.CreateExact(1, 4), (resources, jobLauncher) =>
