@@ -53,7 +53,7 @@ namespace Belvador.ClassicBioinfoTools.Alignment
             return fastqs.SelectData((sample, fqs) =>
             {
                 var bwaIndexPrefix = referenceIndices[sample];
-                int index = 0; // resets for each sample set
+                int index = 0; // resets for each sample
                 return fqs.SelectWork(WorkResourceRequest.CreateLinear(2, 5, 32, 1), (fq, resources, jobLauncher) =>
                 {
                     int numProcessPerAlign = fq.IsPairedEnd ? resources.NumProcessors / 2 : resources.NumProcessors;

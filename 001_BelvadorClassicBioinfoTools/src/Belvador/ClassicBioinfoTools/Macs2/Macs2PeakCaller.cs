@@ -34,7 +34,7 @@ namespace Belvador.ClassicBioinfoTools.Macs2
 
 		public SampleSet<Macs2PeakCallerOutput> Run(SampleSet<Bam> bams, IDirectoryLocation outputFolder)
 		{
-			// Each job requests exactly one processor and 4 of the second resource.
+			// Each job requests exactly one processor and 4 GB of memory.
 			var work = bams.SelectWork(WorkResourceRequest.CreateExact(1, 4), (sample, bam, resources, jobLauncher) =>
 			{
 				var sampleOutputFolder = outputFolder.CreateSubdirectory(sample.Id);

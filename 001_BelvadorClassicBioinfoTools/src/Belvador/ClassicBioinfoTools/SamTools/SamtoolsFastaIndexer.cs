@@ -33,7 +33,7 @@ namespace Belvador.ClassicBioinfoTools.SamTools
             var command = _samtoolsFastaIndexCommandFactory.GetNewCommandBuilder().AddArgument(fastaFile.FullName);
 
             var job = command.ToJobInfo("fasta-index");
-            // Requests one core and 4 GB, matching the indexer below.
+            // Requests one core and 4 GB.
             var work = new WorkToDo<IFileLocation>(WorkResourceRequest.CreateExact(1, 4), (resources, jobLauncher) =>
             {
                 jobLauncher.LaunchJob(job);

@@ -94,7 +94,7 @@ namespace Belvador.ClassicBioinfoTools.Tabix
             {
                 foreach (var newHeaderLine in newHeaderLines)
                 {
-                    // With the replace flag off, AddHeader.IfNotExisting is used; with it on,
+                    // With failIfExistingIsDifferent set, AddHeader.IfNotExisting is used; without it,
                     // matching existing lines are overridden.
                     vcfWriter.AddHeaderLine(newHeaderLine,
                         failIfExistingIsDifferent ? AddHeader.IfNotExisting : AddHeader.OverrideIfExisting);
