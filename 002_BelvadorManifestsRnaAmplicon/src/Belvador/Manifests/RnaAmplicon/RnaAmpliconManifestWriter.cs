@@ -27,7 +27,7 @@ namespace Belvador.Manifests.RnaAmplicon
         /// <summary>
         /// Joins one value per segment with ';', matching the reader's per-segment split.
         /// </summary>
-        internal static string t<T>(RnaAmpliconTarget target, Func<AmpliconAlignmentSegment, T> selector)
+        internal static string JoinSegmentValues<T>(RnaAmpliconTarget target, Func<AmpliconAlignmentSegment, T> selector)
         {
             return string.Join(";", target.Segments.Select(selector));
         }
@@ -135,13 +135,13 @@ namespace Belvador.Manifests.RnaAmplicon
             {
                 target.TargetID,
                 target.TargetType.ToString(),
-                t(target, seg => seg.GeneInformation?.GeneName ?? ""),
-                t(target, seg => seg.GeneInformation?.TranscriptID ?? ""),
-                t(target, seg => seg.GeneInformation?.Exon ?? ""),
-                t(target, seg => seg.Chromosome),
-                t(target, seg => seg.Position + 1),
-                t(target, seg => seg.Alignment),
-                t(target, seg => seg.Strand),
+                JoinSegmentValues(target, seg => seg.GeneInformation?.GeneName ?? ""),
+                JoinSegmentValues(target, seg => seg.GeneInformation?.TranscriptID ?? ""),
+                JoinSegmentValues(target, seg => seg.GeneInformation?.Exon ?? ""),
+                JoinSegmentValues(target, seg => seg.Chromosome),
+                JoinSegmentValues(target, seg => seg.Position + 1),
+                JoinSegmentValues(target, seg => seg.Alignment),
+                JoinSegmentValues(target, seg => seg.Strand),
                 target.FullAmpliconSequence,
                 (target.TargetStart + 1).ToString(),
                 target.TargetLength.ToString(),
