@@ -65,9 +65,9 @@ namespace Belvador.Manifests.RnaAmplicon
         internal static void WriteHeader(TextWriter writer, IEnumerable<string[]> headerLines)
         {
             writer.WriteLine($"[{SectionNames.Header}]");
-            foreach (var token in headerLines)
+            foreach (var line in headerLines)
             {
-                writer.WriteLine(JoinTokens(token));
+                writer.WriteLine(JoinTokens(line));
             }
         }
 
@@ -75,9 +75,9 @@ namespace Belvador.Manifests.RnaAmplicon
         {
             writer.WriteLine($"[{SectionNames.Targets}]");
             writer.WriteLine(JoinTokens(targetHeader));
-            foreach (var token in targetLines)
+            foreach (var line in targetLines)
             {
-                writer.WriteLine(JoinTokens(token));
+                writer.WriteLine(JoinTokens(line));
             }
         }
 
