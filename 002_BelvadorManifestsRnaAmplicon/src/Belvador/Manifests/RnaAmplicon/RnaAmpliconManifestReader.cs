@@ -68,13 +68,12 @@ namespace Belvador.Manifests.RnaAmplicon
             // spelling style of case and spacing.
             headerKVPs = new Dictionary<string, string>(headerKVPs, IgnoreCharactersComparer.WordCaseComparer);
 
-            // Despite its name this always throws; it is only invoked when a lookup has already
-            // failed.
-            Action<string> assertExists = setting => { throw new RalnedexException(
+            // Only invoked when a lookup has already failed.
+            Action<string> throwMissingSetting = setting => { throw new RalnedexException(
                     $"Missing setting {setting} in header section of manifest {manifestPath}"); };
 
             string manifestName;
-            if (!headerKVPs.TryGetValue(HeaderKeys.ManifestName, out manifestName)) assertExists(HeaderKeys.ManifestName);
+            if (!headerKVPs.TryGetValue(HeaderKeys.ManifestName, out manifestName)) throwMissingSetting(HeaderKeys.ManifestName);
 
             var manifestFormatVersion = GetManifestVersionFromHeader(headerKVPs, manifestPath);
 
@@ -83,13 +82,13 @@ namespace Belvador.Manifests.RnaAmplicon
             string manifestFileVersion = "unknown version";
             if (manifestFormatVersion >= new Version("2.1")
                 && !headerKVPs.TryGetValue(HeaderKeys.ManifestFileVersion, out manifestFileVersion))
-                assertExists(HeaderKeys.ManifestFileVersion);
+                throwMissingSetting(HeaderKeys.ManifestFileVersion);
 
             string buildId;
-            if (!headerKVPs.TryGetValue(HeaderKeys.BuildId, out buildId)) assertExists(HeaderKeys.BuildId);
+            if (!headerKVPs.TryGetValue(HeaderKeys.BuildId, out buildId)) throwMissingSetting(HeaderKeys.BuildId);
 
             string geneModelId;
-            if (!headerKVPs.TryGetValue(HeaderKeys.GeneModelId, out geneModelId)) assertExists(HeaderKeys.GeneModelId);
+            if (!headerKVPs.TryGetValue(HeaderKeys.GeneModelId, out geneModelId)) throwMissingSetting(HeaderKeys.GeneModelId);
 
             return new RnaAmpliconManifestHeader(manifestName, manifestFileVersion, manifestFormatVersion, buildId,
                 geneModelId);
@@ -103,7 +102,7 @@ namespace Belvador.Manifests.RnaAmplicon
             IFileLocation manifestPath)
         {
             Version manifestFormatVersion = null;
-            Action assertExists = () =>
+            Action throwMissingFormatVersion = () =>
             {
                 throw new RalnedexException(
                     $"Missing setting {HeaderKeys.ManifestFormatVersion} in header section of manifest {manifestPath}");
@@ -119,7 +118,7 @@ namespace Belvador.Manifests.RnaAmplicon
                 } // Both Missing
                 else
                 {
-                    assertExists();
+                    throwMissingFormatVersion();
                 }
             }
             try
@@ -136,7 +135,7 @@ namespace Belvador.Manifests.RnaAmplicon
             // accepted.
             if (isMissingInNewFormat && manifestFormatVersion >= new Version("2.1"))
             {
-                assertExists();
+                throwMissingFormatVersion();
             }
             return manifestFormatVersion;
         }
