@@ -144,21 +144,21 @@ namespace Belvador.Manifests.RnaAmplicon
         /// Column checks run before any row is converted, so a missing or repeated column is
         /// reported instead of a per-row parse error.
         /// </summary>
-        internal static RnaAmpliconTarget[] ParseTargets(List<string[]> targetLines, IFileLocation manifestName)
+        internal static RnaAmpliconTarget[] ParseTargets(List<string[]> targetLines, IFileLocation manifestPath)
         {
             var (colNames, lineData) = RalnedexFileParser.ParseDataTableWithHeader(targetLines);
 
             //convert to dictionaries, parsing values
 
             RalnedexFileParser.AssertRequiredColumns(RequiredTargetColumns, colNames,
-                missing => { throw new RalnedexException($"Missing required column {missing} in manifest {manifestName}"); });
+                missing => { throw new RalnedexException($"Missing required column {missing} in manifest {manifestPath}"); });
 
             RalnedexFileParser.AssertUniqueColumns(colNames,
                 () => { throw new RalnedexException($"Duplicate columns detected in [{SectionNames.Targets}] section"); });
 
             RnaAmpliconTarget[] targets = RalnedexFileParser.ParseDataTableToDictionaries(colNames, lineData)
                 .Select(tab => new Dictionary<string, string>(tab, IgnoreCharactersComparer.WordCaseComparer))
-                .Select(target => ParseTarget(target, manifestName)).ToArray();
+                .Select(target => ParseTarget(target, manifestPath)).ToArray();
 
             // Runs after all rows parse, so a bad row is reported before a duplicate ID.
             VerifyUniqueIds(targets);
@@ -170,13 +170,13 @@ namespace Belvador.Manifests.RnaAmplicon
         /// Builds one target from a row; multi-valued columns are semicolon separated, one value
         /// per alignment segment.
         /// </summary>
-        internal static RnaAmpliconTarget ParseTarget(Dictionary<string, string> entry, IFileLocation manifestName)
+        internal static RnaAmpliconTarget ParseTarget(Dictionary<string, string> entry, IFileLocation manifestPath)
         {
             Func<string, string> id = str => str;
             string sequence = getValue(TargetCols.FullAmpliconSequence, id);
             string targetID = getValue(TargetCols.TargetId, id);
             var targetType = getValue(TargetCols.TargetType, ValueParser.ParseEnum<TargetType>);
-            VerifySequence(sequence, targetID, manifestName);
+            VerifySequence(sequence, targetID, manifestPath);
 
             // Target start and genomic positions are stored 1-based in the file and held 0-based
             // here; the writer adds 1 back.
@@ -243,13 +243,13 @@ namespace Belvador.Manifests.RnaAmplicon
                     catch (Exception ex)
                     {
                         throw new RalnedexException(
-                            $"Failed to parse value {valueAsString} for column {columnName} in manifest {manifestName}", ex);
+                            $"Failed to parse value {valueAsString} for column {columnName} in manifest {manifestPath}", ex);
                     }
                 }
                 else
                 {
                     throw new RalnedexException(
-                        $"Missing value for column {columnName} in manifest {manifestName}");
+                        $"Missing value for column {columnName} in manifest {manifestPath}");
                 }
                 return value;
             }
@@ -263,7 +263,7 @@ namespace Belvador.Manifests.RnaAmplicon
                 {
                     throw new RalnedexException(
                         $"Number of values in {field} must be 1 or must match the number of positions:" +
-                        $" {entry[field]} vs {entry[TargetCols.Position]} (in manifest {manifestName})");
+                        $" {entry[field]} vs {entry[TargetCols.Position]} (in manifest {manifestPath})");
                 }
                 return values;
             }
