@@ -157,8 +157,8 @@ namespace Belvador.Manifests.RnaAmplicon
                 () => { throw new RalnedexException($"Duplicate columns detected in [{SectionNames.Targets}] section"); });
 
             RnaAmpliconTarget[] targets = RalnedexFileParser.ParseDataTableToDictionaries(colNames, lineData)
-                .Select(tab => new Dictionary<string, string>(tab, IgnoreCharactersComparer.WordCaseComparer))
-                .Select(target => ParseTarget(target, manifestPath)).ToArray();
+                .Select(row => new Dictionary<string, string>(row, IgnoreCharactersComparer.WordCaseComparer))
+                .Select(row => ParseTarget(row, manifestPath)).ToArray();
 
             // Runs after all rows parse, so a bad row is reported before a duplicate ID.
             VerifyUniqueIds(targets);
