@@ -139,9 +139,8 @@ namespace Belvador.Manifests.ForenSeqManifest
                     // section that follows another directly is not skipped.
                     string line = nextLine ?? reader.ReadLine();
                     nextLine = null;
-                    // TrimEnd with an empty array strips trailing white space, including a stray
-                    // carriage return.
-                    line = line.TrimEnd(Array.Empty<char>());
+                    // TrimEnd strips trailing white space, including a stray carriage return.
+                    line = line.TrimEnd();
                     if (line.Length == 0) continue;
                     if (line == HeaderSectionTitle)
                     {
@@ -385,7 +384,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             while (reader.Peek() >= 0 && nextLine == null)
             {
                 string line = reader.ReadLine();
-                line = line.TrimEnd(Array.Empty<char>());
+                line = line.TrimEnd();
                 if (line.Length == 0) continue;
                 // The title comparison is exact-case, and [SNPs] is not in this list.
                 if (line == HeaderSectionTitle || line == STRTargetsSectionTitle || line == SNPTargetsSectionTitle)
@@ -450,7 +449,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             for (var i = 0; i < columnIndices.Length; ++i)
                 columnIndices[i] = -1;
 
-            fileLine = fileLine.TrimEnd(Array.Empty<char>());
+            fileLine = fileLine.TrimEnd();
             var columnHeaders = fileLine.Split('\t');
             int maxRequiredFieldIndex = -1;
             for (var columnHeaderIndex = 0; columnHeaderIndex < columnHeaders.Length; ++columnHeaderIndex)
@@ -504,7 +503,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             string nextLine = null;
             while (reader.Peek() >= 0 && nextLine == null)
             {
-                string line = reader.ReadLine().TrimEnd(Array.Empty<char>());
+                string line = reader.ReadLine().TrimEnd();
                 if (line.Length == 0) continue;
                 if (line == HeaderSectionTitle || line == STRTargetsSectionTitle || line == SNPTargetsSectionTitle || line == SNPSectionTitle)
                 {
@@ -636,7 +635,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             string nextLine = null;
             while (reader.Peek() >= 0 && nextLine == null)
             {
-                string line = reader.ReadLine().TrimEnd(Array.Empty<char>());
+                string line = reader.ReadLine().TrimEnd();
                 if (line.Length == 0) continue;
                 if (line == HeaderSectionTitle || line == STRTargetsSectionTitle || line == SNPTargetsSectionTitle || line == SNPSectionTitle)
                 {
@@ -695,7 +694,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             string nextLine = null;
             while (reader.Peek() >= 0 && nextLine == null)
             {
-                string line = reader.ReadLine().TrimEnd(Array.Empty<char>());
+                string line = reader.ReadLine().TrimEnd();
                 if (line.Length == 0) continue;
                 if (line == HeaderSectionTitle || line == STRTargetsSectionTitle || line == SNPTargetsSectionTitle || line == SNPSectionTitle)
                 {
