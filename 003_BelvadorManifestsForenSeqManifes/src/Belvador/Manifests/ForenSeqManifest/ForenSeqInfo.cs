@@ -257,7 +257,7 @@ namespace Belvador.Manifests.ForenSeqManifest
 
             // Groups SNP targets by amplicon ID. An amplicon may appear on several rows, but those
             // rows must agree. The keys are also the valid amplicon set for the SNP checks below.
-            var ampliconIDWithSnpEntryCount = new Dictionary<string, List<SNPTargetInfo>>();
+            var snpTargetsByAmpliconID = new Dictionary<string, List<SNPTargetInfo>>();
             foreach (var snp in SNPTargets)
             {
                 // The full target sequence must begin with the Read1 primer, and its reverse
@@ -274,13 +274,13 @@ namespace Belvador.Manifests.ForenSeqManifest
                     foundError = true;
                 }
 
-                if (!ampliconIDWithSnpEntryCount.ContainsKey(snp.AmpliconID))
-                    ampliconIDWithSnpEntryCount.Add(snp.AmpliconID, new List<SNPTargetInfo> { snp });
+                if (!snpTargetsByAmpliconID.ContainsKey(snp.AmpliconID))
+                    snpTargetsByAmpliconID.Add(snp.AmpliconID, new List<SNPTargetInfo> { snp });
                 else
                 {
                     // Each new row is compared with every earlier row for the same amplicon, so
                     // one conflict can be logged more than once.
-                    foreach (var anotherSnp in ampliconIDWithSnpEntryCount[snp.AmpliconID])
+                    foreach (var anotherSnp in snpTargetsByAmpliconID[snp.AmpliconID])
                     {
                         //We know the primers match the same stuff by now, just need a quick check of the other details
                         if (anotherSnp.Chromosome != snp.Chromosome
@@ -293,7 +293,7 @@ namespace Belvador.Manifests.ForenSeqManifest
                         }
                     }
 
-                    ampliconIDWithSnpEntryCount[snp.AmpliconID].Add(snp);
+                    snpTargetsByAmpliconID[snp.AmpliconID].Add(snp);
                 }
 
                 if (snp.Read1PrimerSequence != snp.Read1PrimerSequence.ToUpperInvariant()
@@ -308,14 +308,14 @@ namespace Belvador.Manifests.ForenSeqManifest
 
             foreach (var snp in SNPs.Values)
             {
-                if (!ampliconIDWithSnpEntryCount.ContainsKey(snp.SnpAmpliconID))
+                if (!snpTargetsByAmpliconID.ContainsKey(snp.SnpAmpliconID))
                 {
                     logError($"ERROR: SNP {snp.SnpID} does not have valid amplicon ID {snp.SnpAmpliconID} in manifest {FilePath ?? Name}.");
                     foundError = true;
                 }
                 else
                 {
-                    foreach (var anAmpliconTarget in ampliconIDWithSnpEntryCount[snp.SnpAmpliconID])
+                    foreach (var anAmpliconTarget in snpTargetsByAmpliconID[snp.SnpAmpliconID])
                     {
                         // Primers are trimmed off both ends of the target, with strand deciding
                         // which primer sits at which end. For example, start 1000 and end 1150 on
