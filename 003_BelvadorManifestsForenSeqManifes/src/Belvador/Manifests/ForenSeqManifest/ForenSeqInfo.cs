@@ -181,17 +181,15 @@ namespace Belvador.Manifests.ForenSeqManifest
                     }
                     if (currentSection == SNPTargetsSectionTitle)
                     {
-                        int[] SNPTargetColumIndices = new int[SNPTargetsColumnNames.Length];
-                        int maxRequiredFieldIndex = ParseColumnsHeaders(line, SNPTargetsColumnNames, SNPTargetsColumnRequiredFlag, out SNPTargetColumIndices, currentSection);
-                        nextLine = ReadSNPTargetInfoFromFileStream(reader, SNPTargetColumIndices, maxRequiredFieldIndex);
+                        int maxRequiredFieldIndex = ParseColumnsHeaders(line, SNPTargetsColumnNames, SNPTargetsColumnRequiredFlag, out int[] SNPTargetColumnIndices, currentSection);
+                        nextLine = ReadSNPTargetInfoFromFileStream(reader, SNPTargetColumnIndices, maxRequiredFieldIndex);
                         currentSection = null;
                         continue;
                     }
                     if (currentSection == SNPSectionTitle)
                     {
-                        int[] SNPColumIndices = new int[SNPColumnNames.Length];
-                        int maxRequiredFieldIndex = ParseColumnsHeaders(line, SNPColumnNames, SNPColumnRequiredFlag, out SNPColumIndices, currentSection);
-                        nextLine = ReadSNPInfoFromFileStream(reader, SNPColumIndices, maxRequiredFieldIndex);
+                        int maxRequiredFieldIndex = ParseColumnsHeaders(line, SNPColumnNames, SNPColumnRequiredFlag, out int[] SNPColumnIndices, currentSection);
+                        nextLine = ReadSNPInfoFromFileStream(reader, SNPColumnIndices, maxRequiredFieldIndex);
                         currentSection = null;
                         continue;
                     }
