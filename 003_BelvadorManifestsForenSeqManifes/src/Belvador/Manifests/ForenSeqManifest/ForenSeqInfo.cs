@@ -659,8 +659,7 @@ namespace Belvador.Manifests.ForenSeqManifest
                 var targetEnd = ParseInt(splitLine[SNPColumnIndices[6]].Trim(), "Target End", SNPTargetsSectionTitle);
                 var fullTargetSequence = splitLine[SNPColumnIndices[7]].Trim();
 
-                var store = new SNPTargetInfo(ampliconID, read1PrimerSequence, read2PrimerSequence, reverseStrand, fullTargetSequence, chromosome, targetStart, targetEnd);
-                SNPTargets.Add(store);
+                SNPTargets.Add(new SNPTargetInfo(ampliconID, read1PrimerSequence, read2PrimerSequence, reverseStrand, fullTargetSequence, chromosome, targetStart, targetEnd));
             }
             return nextLine;
         }
