@@ -35,28 +35,28 @@ namespace Belvador.Manifests.ForenSeqManifest
             InitValues( "", "" , "", false, "", "", 0, "", "", "","",0, 0, 0);
         }
 
-        public STRTargetInfo(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string flank1Sequence, string flank2sequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString)
+        public STRTargetInfo(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string leftFlankSequence, string rightFlankSequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString)
         {
-            InitValues( locusID, read1PrimerSequence, read2PrimerSequence, reverseStrand, flank1Sequence, flank2sequence, strRepeatUnitLength, strLeftRepeatUnitsString, strRightRepeatUnitsString, "", "", 0, 0, 0);
+            InitValues( locusID, read1PrimerSequence, read2PrimerSequence, reverseStrand, leftFlankSequence, rightFlankSequence, strRepeatUnitLength, strLeftRepeatUnitsString, strRightRepeatUnitsString, "", "", 0, 0, 0);
         }
 
         /// <summary>
         /// This is the only constructor that sets the start and end sequences, the length offset
         /// and the seed offsets. The shorter overload leaves them empty or zero.
         /// </summary>
-        public STRTargetInfo(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string flank1Sequence, string flank2sequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString, string strStartSequence, string strEndSequence, int strLengthOffset, uint leftFlankSeedOffset, uint rightFlankSeedOffset)
+        public STRTargetInfo(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string leftFlankSequence, string rightFlankSequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString, string strStartSequence, string strEndSequence, int strLengthOffset, uint leftFlankSeedOffset, uint rightFlankSeedOffset)
         {
-            InitValues( locusID, read1PrimerSequence, read2PrimerSequence, reverseStrand, flank1Sequence, flank2sequence, strRepeatUnitLength, strLeftRepeatUnitsString, strRightRepeatUnitsString, strStartSequence, strEndSequence, strLengthOffset, leftFlankSeedOffset, rightFlankSeedOffset);
+            InitValues( locusID, read1PrimerSequence, read2PrimerSequence, reverseStrand, leftFlankSequence, rightFlankSequence, strRepeatUnitLength, strLeftRepeatUnitsString, strRightRepeatUnitsString, strStartSequence, strEndSequence, strLengthOffset, leftFlankSeedOffset, rightFlankSeedOffset);
         }
 
-        private void InitValues(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string flank1Sequence, string flank2sequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString, string strStartSequence, string strEndSequence, int strLengthOffset, uint leftFlankSeedOffset, uint rightFlankSeedOffset)
+        private void InitValues(string locusID, string read1PrimerSequence, string read2PrimerSequence, bool reverseStrand, string leftFlankSequence, string rightFlankSequence, uint strRepeatUnitLength, string strLeftRepeatUnitsString, string strRightRepeatUnitsString, string strStartSequence, string strEndSequence, int strLengthOffset, uint leftFlankSeedOffset, uint rightFlankSeedOffset)
         {
             AmpliconID = locusID;
             Read1PrimerSequence = read1PrimerSequence.ToUpperInvariant();
             Read2PrimerSequence = read2PrimerSequence.ToUpperInvariant();
             ReverseStrand = reverseStrand;
-            LeftFlankSequence = flank1Sequence.ToUpperInvariant();
-            RightFlankSequence = flank2sequence.ToUpperInvariant();
+            LeftFlankSequence = leftFlankSequence.ToUpperInvariant();
+            RightFlankSequence = rightFlankSequence.ToUpperInvariant();
             LeftFlankReverseSequence = SequenceUtilities.GetReverseComplement(LeftFlankSequence).ToUpperInvariant();
             RightFlankReverseSequence = SequenceUtilities.GetReverseComplement(RightFlankSequence).ToUpperInvariant();
 
