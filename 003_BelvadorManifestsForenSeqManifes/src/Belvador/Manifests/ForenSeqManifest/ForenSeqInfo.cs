@@ -323,7 +323,7 @@ namespace Belvador.Manifests.ForenSeqManifest
                         var targetEnd = anAmpliconTarget.TargetEndPosition - (anAmpliconTarget.ReverseStrand ? anAmpliconTarget.Read1PrimerSequence.Length : anAmpliconTarget.Read2PrimerSequence.Length);
                         // Checked against every row of the amplicon, so the SNP must fall inside
                         // the primer-free window of each one.
-                        if ((snp.SNPPosition < targetStart || snp.SNPPosition > targetEnd))
+                        if (snp.SNPPosition < targetStart || snp.SNPPosition > targetEnd)
                         {
                             logError($"ERROR: SNP {snp.SnpID} is either outside the target {anAmpliconTarget.AmpliconID} or within the primer region for manifest {FilePath ?? Name}.");
                             foundError = true;

@@ -144,7 +144,7 @@ namespace Belvador.Manifests.ForenSeqManifest
             {
                 // The suffix is a count of extra bases, not a decimal fraction. A remainder of 2
                 // reads ".2".
-                return string.Format("{0}.{1}", repeatNum, (fractionalPart));
+                return string.Format("{0}.{1}", repeatNum, fractionalPart);
             }
             else
             {
