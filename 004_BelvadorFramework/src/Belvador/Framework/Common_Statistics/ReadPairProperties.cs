@@ -40,8 +40,7 @@ namespace Belvador.Framework.Common_Statistics
                 var serializer = new System.Xml.Serialization.XmlSerializer(typeof(ReadPairProperties));
                 file = new System.IO.FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 object result = serializer.Deserialize(file);
-                var ddd = result as ReadPairProperties;
-                return ddd;
+                return result as ReadPairProperties;
             }
             catch
             {
