@@ -37,7 +37,7 @@ namespace Belvador.Framework.Settings
         {
             // Reports only explicitly set values. A setting available only through the defaults
             // returns false here, even though GetSetting returns it.
-            return _settings.TryGetValue(setting, out T temp);
+            return _settings.TryGetValue(setting, out T _);
         }
     }
 }
