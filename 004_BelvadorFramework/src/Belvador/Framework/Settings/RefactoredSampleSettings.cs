@@ -88,8 +88,7 @@ namespace Belvador.Framework.Settings
 				return GetData(column);
 			// For a missing column, every sample gets a one-element list holding null rather than
 			// an empty list, so element 0 is always present.
-			var sampleInfos = _data.GetSampleInfos();
-			return sampleInfos.SelectData(sample => new List<string>{null});
+			return _data.GetSampleInfos().SelectData(sample => new List<string>{null});
 
 		}
 
