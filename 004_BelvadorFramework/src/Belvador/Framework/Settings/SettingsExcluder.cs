@@ -10,20 +10,20 @@ namespace Belvador.Framework.Settings
     internal class SettingsExcluder : ISettings
     {
         private readonly ISettings _settings;
-        private readonly HashSet<string> _excludedNamespaces;
+        private readonly HashSet<string> _excludedSections;
 
-        public SettingsExcluder(ISettings settings, params string[] excludedNamespaces)
+        public SettingsExcluder(ISettings settings, params string[] excludedSections)
         {
             _settings = settings;
             // Section names are matched ignoring case.
-            _excludedNamespaces = new HashSet<string>(excludedNamespaces, StringComparer.OrdinalIgnoreCase);
+            _excludedSections = new HashSet<string>(excludedSections, StringComparer.OrdinalIgnoreCase);
         }
 
         public T GetSetting<T>(Setting<T> setting)
         {
             // Excluded sections never reach the inner settings: the setting's declared default is
             // returned, otherwise SettingNotFoundException is thrown.
-            if (_excludedNamespaces.Contains(setting.SectionName))
+            if (_excludedSections.Contains(setting.SectionName))
             {
                 if (setting.HasDefaultValue)
                     return setting.DefaultValue;
@@ -36,7 +36,7 @@ namespace Belvador.Framework.Settings
         {
             // Returns false for excluded sections even when a default exists, although GetSetting
             // would return that default.
-            return !_excludedNamespaces.Contains(setting.SectionName) && _settings.HasSetting(setting);
+            return !_excludedSections.Contains(setting.SectionName) && _settings.HasSetting(setting);
         }
     }
 }
