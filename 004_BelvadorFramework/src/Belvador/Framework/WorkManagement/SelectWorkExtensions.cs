@@ -9,7 +9,7 @@ namespace Belvador.Framework.WorkManagement
 {
     /// <summary>
     /// These functions generate the structures necessary to start our work, possibly dependent on some output from previous work.
-    /// For more detail see the WorkScheduler and WorkToDo classes.
+    /// For more detail see the WorkDoer and WorkToDo classes.
     /// The inputs to the function are of the kind:
     /// 
     /// function(x, resources) These are given single objects, typically SampleInfo, and return single objects.
