@@ -22,7 +22,7 @@ namespace Belvador.Manifests.AmpliconManifest
         {
             var manifest = new AmpliconManifest { Name = manifestName };
 
-            var sequenceToProbe = new Dictionary<string, ProbeSet>();
+            var assayIdToProbe = new Dictionary<string, ProbeSet>();
             var allProbes = new List<ProbeSet>();
             var allTargets = new List<ProbeSetTarget>();
             var assayIdToTarget = new Dictionary<string, ProbeSetTarget>();
@@ -139,7 +139,7 @@ namespace Belvador.Manifests.AmpliconManifest
                             }
 
                             // An Assay ID must be unique within the probes section. Targets refer
-                            // to probes by this ID through both assayIdToData and sequenceToProbe.
+                            // to probes by this ID through both assayIdToData and assayIdToProbe.
                             if (assayIdToData.ContainsKey(assayID))
                             {
                                 throw new RalnedexException($"Manifest {manifestName}: Assay ID {assayID} occurs multiple times in the [Probes] block");
@@ -207,7 +207,7 @@ namespace Belvador.Manifests.AmpliconManifest
                             }
 
                             allProbes.Add(currentProbeSet);
-                            sequenceToProbe[currentProbeSet.LocusID] = currentProbeSet;
+                            assayIdToProbe[currentProbeSet.LocusID] = currentProbeSet;
 
                             break;
                         // The probes section must come before any target that refers to it,
@@ -237,12 +237,12 @@ namespace Belvador.Manifests.AmpliconManifest
                             ProbeSet currentProbeA;
                             ProbeSet currentProbeB;
 
-                            if (!sequenceToProbe.TryGetValue(assayID, out currentProbeA))
+                            if (!assayIdToProbe.TryGetValue(assayID, out currentProbeA))
                             {
                                 throw new RalnedexException($"Manifest {manifestName}: Assay ID {assayID} present in [Targets] block but not listed in [Probes]");
                             }
 
-                            if (!sequenceToProbe.TryGetValue(assayIdB, out currentProbeB))
+                            if (!assayIdToProbe.TryGetValue(assayIdB, out currentProbeB))
                             {
                                 throw new RalnedexException($"Manifest {manifestName}: Assay ID {assayIdB} present in [Targets] block but not listed in [Probes]");
                             }
