@@ -216,10 +216,10 @@ namespace Belvador.Manifests.AmpliconManifest
                                         headerstring = fileReader.ReadLine();
                                         fileWriter.WriteLine(headerstring); // header can be copied over without rc'ing
 
-                                        var headerfourcols = headerstring.Split('\t');
-                                        for (var i = 0; i < headerfourcols.Length; i++)
+                                        var headerColumns = headerstring.Split('\t');
+                                        for (var i = 0; i < headerColumns.Length; i++)
                                         {
-                                            var currheader = headerfourcols[i];
+                                            var currheader = headerColumns[i];
                                             if (currSection == probeSection)
                                             {
                                                 // Header names must match the keywords exactly,
