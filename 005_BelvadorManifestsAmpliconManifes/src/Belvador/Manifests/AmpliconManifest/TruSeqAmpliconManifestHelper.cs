@@ -632,8 +632,7 @@ namespace Belvador.Manifests.AmpliconManifest
             var blocks = new List<ReferenceSequenceBlock>();
             foreach (var target in manifest.Targets)
             {
-                var currentBlock = new ReferenceSequenceBlock(target);
-                blocks.Add(currentBlock);
+                blocks.Add(new ReferenceSequenceBlock(target));
             }
 
             blocks.Sort();
