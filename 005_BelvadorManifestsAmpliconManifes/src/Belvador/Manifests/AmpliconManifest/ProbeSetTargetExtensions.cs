@@ -16,11 +16,11 @@ namespace Belvador.Manifests.AmpliconManifest
                         target.ProbeB.Read1Tag.Length);
             }
 
-            int fullStartPosition = target.FullAmpliconSequence.IndexOf(target.Sequence);
+            int leadingBases = target.FullAmpliconSequence.IndexOf(target.Sequence);
             // For example, a 150-base amplicon with a 100-base sequence found at 20 gives 20
             // leading and 30 trailing bases. Forward adds 20 and reverse adds 30.
-            int fullEndPosition = target.FullAmpliconSequence.Length - target.Sequence.Length - fullStartPosition;
-            return target.StartPosition + (target.ReverseStrand ? fullEndPosition : fullStartPosition);
+            int trailingBases = target.FullAmpliconSequence.Length - target.Sequence.Length - leadingBases;
+            return target.StartPosition + (target.ReverseStrand ? trailingBases : leadingBases);
         }
 
         public static int TargetEndPosition(this ProbeSetTarget target)
@@ -33,11 +33,11 @@ namespace Belvador.Manifests.AmpliconManifest
                         target.ProbeA.Read2Tag.Length);
             }
 
-            int fullStartPosition = target.FullAmpliconSequence.IndexOf(target.Sequence);
-            int fullEndPosition = target.FullAmpliconSequence.Length - target.Sequence.Length - fullStartPosition;
+            int leadingBases = target.FullAmpliconSequence.IndexOf(target.Sequence);
+            int trailingBases = target.FullAmpliconSequence.Length - target.Sequence.Length - leadingBases;
             // Mirrors TargetStartPosition: reverse strand trims the leading offset from the end,
             // and forward trims the trailing one.
-            return target.EndPosition - (target.ReverseStrand ? fullStartPosition : fullEndPosition);
+            return target.EndPosition - (target.ReverseStrand ? leadingBases : trailingBases);
         }
     }
 }
