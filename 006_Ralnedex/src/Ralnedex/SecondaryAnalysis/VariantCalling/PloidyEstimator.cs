@@ -37,30 +37,29 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
         {
             Dictionary<string, ChromosomeCoverageInfo> results = GetCoverageByChromsome(workingDirectory, bamPath, genome);
 
-            var autosomeMeanDepth = new List<float>();
+            var autosomeMedianDepths = new List<float>();
             var chrToLookAt = new List<float>();
 
             foreach (GenomeMetadata.SequenceMetadata chrom in genome.Contigs())
             {
-                // The median depth is used, not the mean, even though the list names say mean.
                 // Every contig goes into chrToLookAt, including X, Y and any contig that produced
                 // no depth line and so still reads 0.
-                float meanDepth = results[chrom.Name].MedianDepth;
-                chrToLookAt.Add(meanDepth);
+                float medianDepth = results[chrom.Name].MedianDepth;
+                chrToLookAt.Add(medianDepth);
                 if (chrom.IsAutosome())
                 {
 
-                    autosomeMeanDepth.Add(meanDepth);
+                    autosomeMedianDepths.Add(medianDepth);
                 }
 
             }
 
             // don't use median of X and Y for calculating base ploidy when autosomes are available
-            if (autosomeMeanDepth.Count > 1)
+            if (autosomeMedianDepths.Count > 1)
             {
                 // The baseline is taken from autosomes only when at least two exist. With one or
                 // none, it falls back to all contigs, X and Y included.
-                chrToLookAt = autosomeMeanDepth;
+                chrToLookAt = autosomeMedianDepths;
             }
 
             // This only happens when the genome lists no contigs at all.
@@ -78,7 +77,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
             chrToLookAt.Sort();
 
             // in normal male samples, X will have depth 1x while chr1 will have depth 2x, so must use median depth of all contigs as the base coverage
-            float baseMeanDepth = chrToLookAt[chrToLookAt.Count / 2];
+            float baseMedianDepth = chrToLookAt[chrToLookAt.Count / 2];
 
             float chromXRatio = float.NaN;
             float chromYRatio = float.NaN;
@@ -88,7 +87,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
             {
                 string lowercaseChromosome = chromosome.ToLowerInvariant();
                 // create ratios of 0 depth to base coverage it is undefined, so will be NaN
-                float ratio = results[chromosome].MedianDepth / baseMeanDepth;
+                float ratio = results[chromosome].MedianDepth / baseMedianDepth;
                 if (lowercaseChromosome == "x" || lowercaseChromosome == "chrx")
                     chromXRatio = ratio;
                 else if (lowercaseChromosome == "y" || lowercaseChromosome == "chry")
