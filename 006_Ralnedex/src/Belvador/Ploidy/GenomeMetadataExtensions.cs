@@ -11,31 +11,31 @@ namespace Belvador.Ploidy
     {
         public static bool TryGetChromosomeX(this GenomeMetadata genome, out GenomeMetadata.SequenceMetadata chrX)
         {
-            return TryGetSequenceName(genome, "X", out chrX);
+            return TryFindSequence(genome, "X", out chrX);
         }
 
         public static bool TryGetChromosomeY(this GenomeMetadata genome, out GenomeMetadata.SequenceMetadata chrY)
         {
-            return TryGetSequenceName(genome, "Y", out chrY);
+            return TryFindSequence(genome, "Y", out chrY);
         }
 
         public static GenomeMetadata.SequenceMetadata GetChromosomeX(this GenomeMetadata genome)
         {
-            return GetSequenceName(genome, "X");
+            return FindSequence(genome, "X");
         }
 
         public static GenomeMetadata.SequenceMetadata GetChromosomeY(this GenomeMetadata genome)
         {
-            return GetSequenceName(genome, "Y");
+            return FindSequence(genome, "Y");
         }
 
         /// <summary>
         /// Throws ArgumentException when neither "X"/"Y" nor "chrX"/"chrY" exists in the genome.
         /// </summary>
-        private static GenomeMetadata.SequenceMetadata GetSequenceName(GenomeMetadata genome, string nameWithoutChr)
+        private static GenomeMetadata.SequenceMetadata FindSequence(GenomeMetadata genome, string nameWithoutChr)
         {
             GenomeMetadata.SequenceMetadata sequence;
-            if (!TryGetSequenceName(genome, nameWithoutChr, out sequence))
+            if (!TryFindSequence(genome, nameWithoutChr, out sequence))
                 throw new ArgumentException($"Genome does not have a sequence named 'chr{nameWithoutChr}' or '{nameWithoutChr}'");
             return sequence;
         }
@@ -44,7 +44,7 @@ namespace Belvador.Ploidy
         /// The bare name is tried first, so a genome holding both forms returns the unprefixed
         /// sequence.
         /// </summary>
-        private static bool TryGetSequenceName(GenomeMetadata genome, string nameWithoutChr, out GenomeMetadata.SequenceMetadata sequence)
+        private static bool TryFindSequence(GenomeMetadata genome, string nameWithoutChr, out GenomeMetadata.SequenceMetadata sequence)
         {
             sequence = genome.GetSequence(nameWithoutChr);
             if (sequence == null)
