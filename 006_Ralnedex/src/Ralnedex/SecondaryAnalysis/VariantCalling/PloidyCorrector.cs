@@ -362,7 +362,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 
 		public static string GetSexChromosomeKaryotypeFromVcfHeader(string vcfPath)
 		{
-			string expectedSexChromosomeKaryotype = null;
+			string predictedSexChromosomeKaryotype = null;
 			using (var reader = new VcfReader(vcfPath, true, false))
 			{
 				foreach (var headerLine in reader.HeaderLines)
@@ -377,12 +377,12 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 					}
 					if (headerLine.StartsWith(PredictedSexChromosomeKaryotypeHeader))
 					{
-						expectedSexChromosomeKaryotype = headerLine.Split('=')[1];
+						predictedSexChromosomeKaryotype = headerLine.Split('=')[1];
 					}
 				}
 			}
 
-			return expectedSexChromosomeKaryotype;
+			return predictedSexChromosomeKaryotype;
 		}
 
 		public delegate void WritelineHandler(string message);
