@@ -81,13 +81,13 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 		}
 
 		// Given ploidy data for a set of samples, write this ploidy to a file. This loops through each chromosome for each sample, outputs ploidy in efficient intervals per those provided per sample (which may be identical for all samples or not at all)
-		private static void WritePloidyFile(SampleSet<Dictionary<string, int>> plodiesPerChromsome, GenomeMetadata genome, Dictionary<string, List<Interval>> parIntervals, InternalWritePloidyLine writePloidyLine)
+		private static void WritePloidyFile(SampleSet<Dictionary<string, int>> ploidiesPerChromosome, GenomeMetadata genome, Dictionary<string, List<Interval>> parIntervals, InternalWritePloidyLine writePloidyLine)
 		{
 			// PAR ploidy is X plus Y per sample, e.g. X1,Y1 gives 2; null when X or Y can't be
 			// identified or neither is set.
-			var parPloidies = plodiesPerChromsome.SelectData(chromosomePloidy => CalculateParPloidy(chromosomePloidy, genome));
+			var parPloidies = ploidiesPerChromosome.SelectData(chromosomePloidy => CalculateParPloidy(chromosomePloidy, genome));
 			//Consider chromosomes in numeric order, just in case
-			var chromosomes = plodiesPerChromsome.SampleData.SelectMany(chromosomePloidy => chromosomePloidy.Keys).Distinct().ToList();
+			var chromosomes = ploidiesPerChromosome.SampleData.SelectMany(chromosomePloidy => chromosomePloidy.Keys).Distinct().ToList();
 			// GetSequence is expected to resolve every chromosome key; the sort follows genome
 			// index order, not name order.
 			chromosomes.Sort((strA, strB) => GetChromosomeIndex(genome, strA).CompareTo(GetChromosomeIndex(genome, strB)));
@@ -95,7 +95,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 			{
 				// Samples with no setting for this chromosome get null, which the VCF writer
 				// prints as ".".
-				var thisChromPloidy = plodiesPerChromsome.SelectData(chromosomePloidy => chromosomePloidy.ContainsKey(chromosome) ? chromosomePloidy[chromosome] : (int?) null);
+				var thisChromPloidy = ploidiesPerChromosome.SelectData(chromosomePloidy => chromosomePloidy.ContainsKey(chromosome) ? chromosomePloidy[chromosome] : (int?) null);
 				var chromosomeInfo = genome.GetSequence(chromosome);
 
 				long currentIntervalStart = 0;
@@ -167,10 +167,10 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 				vcfWriter.AddHeaderLine(endHeader);
 				vcfWriter.AddHeaderLine(cnHeader);
 
-				WritePloidyFile(samplePloidies, genome, parIntervals, (chromosome, zeroBasedStartInclusive, zeroBasedEndExclusive, ploides) =>
+				WritePloidyFile(samplePloidies, genome, parIntervals, (chromosome, zeroBasedStartInclusive, zeroBasedEndExclusive, ploidies) =>
 				{
-					// Skip ploides of 2 or more, or NA
-					if (ploides.SampleData.All(ploidy => ploidy >= 2 || ploidy == null))
+					// Skip ploidies of 2 or more, or NA
+					if (ploidies.SampleData.All(ploidy => ploidy >= 2 || ploidy == null))
 						return;
 					var variant = new VcfVariant();
 					variant.ReferenceName = chromosome;
@@ -194,7 +194,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 					// lines up with its sample column.
 					foreach (var sampleId in sampleInfos)
 					{
-						var ploidy = ploides[sampleId];
+						var ploidy = ploidies[sampleId];
 						variant.GenotypeColumns.Add(new Dictionary<string, string>
 						{
 							["CN"] = ploidy == null ? "." : $"{ploidy.Value}"
