@@ -192,9 +192,9 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 					variant.GenotypeColumns = new List<Dictionary<string, string>>();
 					// Genotype columns follow the sample order given to the VcfWriter, so each CN
 					// lines up with its sample column.
-					foreach (var sampleId in sampleInfos)
+					foreach (var sampleInfo in sampleInfos)
 					{
-						var ploidy = ploidies[sampleId];
+						var ploidy = ploidies[sampleInfo];
 						variant.GenotypeColumns.Add(new Dictionary<string, string>
 						{
 							["CN"] = ploidy == null ? "." : $"{ploidy.Value}"
