@@ -279,8 +279,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
 				throw new ArgumentException($"Each ploidy must be >= 0. Inputs {nameof(ploidyX)}:{ploidyX:d}, {nameof(ploidyY)}:{ploidyY:d}");
 			var xString = new string('X', ploidyX);
 			var yString = new string('Y', ploidyY);
-			var output = xString + yString;
-			return output;
+			return xString + yString;
 		}
 
 		/// <summary>

@@ -25,8 +25,7 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
         {
             if (ploidyX < 0 || ploidyY < 0)
             {
-                String message = "Ploidy number cannot be negative.";
-                throw new ArgumentOutOfRangeException(message);
+                throw new ArgumentOutOfRangeException("Ploidy number cannot be negative.");
             }
             PloidyX = ploidyX;
             PloidyY = ploidyY;
