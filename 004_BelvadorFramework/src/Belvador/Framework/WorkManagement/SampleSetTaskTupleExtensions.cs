@@ -36,19 +36,19 @@ namespace Belvador.Framework.WorkManagement
 
         public static SampleSet<Task<(A, B, C, D)>> Join<A, B, C, D>(this SampleSet<(A, B, C)> sampleSet, Task<D> item)
         {
-            async Task<(A, B, C, D)> JoinItem((A a, B b, C c) ab) => (ab.a, ab.b, ab.c, await item.ConfigureAwait(false));
+            async Task<(A, B, C, D)> JoinItem((A a, B b, C c) abc) => (abc.a, abc.b, abc.c, await item.ConfigureAwait(false));
             return sampleSet.SelectData(JoinItem);
         }
 
         public static SampleSet<Task<(A, B, C, D, E)>> Join<A, B, C, D, E>(this SampleSet<(A, B, C, D)> sampleSet, Task<E> item)
         {
-            async Task<(A, B, C, D, E)> JoinItem((A a, B b, C c, D d) ab) => (ab.a, ab.b, ab.c, ab.d, await item.ConfigureAwait(false));
+            async Task<(A, B, C, D, E)> JoinItem((A a, B b, C c, D d) abcd) => (abcd.a, abcd.b, abcd.c, abcd.d, await item.ConfigureAwait(false));
             return sampleSet.SelectData(JoinItem);
         }
 
         public static SampleSet<Task<(A, B, C, D, E, F)>> Join<A, B, C, D, E, F>(this SampleSet<(A, B, C, D, E)> sampleSet, Task<F> item)
         {
-            async Task<(A, B, C, D, E, F)> JoinItem((A a, B b, C c, D d, E e) ab) => (ab.a, ab.b, ab.c, ab.d, ab.e, await item.ConfigureAwait(false));
+            async Task<(A, B, C, D, E, F)> JoinItem((A a, B b, C c, D d, E e) abcde) => (abcde.a, abcde.b, abcde.c, abcde.d, abcde.e, await item.ConfigureAwait(false));
             return sampleSet.SelectData(JoinItem);
         }
 
